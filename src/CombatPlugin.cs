@@ -81,7 +81,7 @@ namespace ValheimArmory
 
         private void OnDestroy()
         {
-            HarmonyInstance?.UnpatchSelf();
+            HarmonyInstance?.UnpatchAll(HarmonyInstance.Id);
         }
     }
 }

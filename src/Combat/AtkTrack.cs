@@ -1,6 +1,6 @@
 /*
- * Data holder for an attack track: identity strings, a skill, a pair flag, and item rows of
- * prefab, variant, quality and role.
+ * Data holder for an attack track: identity strings, a skill, a pair flag, and rows of
+ * attack key, unlock level, learn order and placement.
  */
 using System.Collections.Generic;
 using HarmonyLib;
@@ -8,12 +8,12 @@ using UnityEngine;
 
 namespace ValheimArmory.Combat
 {
-// An attack track: identity, skill, whether it is a pair, and its item rows (prefab, variant, quality, role).
+// An attack track: identity, skill, whether it is a pair, and its rows (attack key, unlock level, learn order, placement).
 internal sealed class AtkTrack
 {
     public string Id, Label, Noun;
     public Skills.SkillType Skill;
     public bool Pair;
-    public readonly List<(string p, int v, int q, string role)> Rows = new();
+    public readonly List<(string Key, int Lv, int Ord, string Placement)> Rows = new();
 }
 }

@@ -6,7 +6,6 @@ using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 using ValheimArmory.Duals;
-using ValheimArmory.Items;
 
 namespace ValheimArmory.Combat
 {

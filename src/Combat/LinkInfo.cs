@@ -20,6 +20,6 @@ namespace ValheimArmory.Combat {
         public int HitEvents;
         public bool Utility;
         public bool BothHands;
-        public ValheimArmory.Core.AttackUnlocks.Named Finisher;
+        public AttackUnlocks.Named Finisher;
     }
 }

@@ -3,8 +3,6 @@
  */
 using HarmonyLib;
 using UnityEngine;
-using ValheimArmory.Import;
-using ValheimArmory.Items;
 
 namespace ValheimArmory.Combat
 {

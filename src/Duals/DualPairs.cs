@@ -238,13 +238,13 @@ namespace ValheimArmory.Duals
 
         static void RestorePairCombos(ItemDrop.ItemData c, Half r, Half l)
         {
-            string fromR = PairCore.G(r.Cd, "telririx_combo_pair_last"), fromL = PairCore.G(l.Cd, "telririx_combo_pair_last");
+            string fromR = PairCore.G(r.Cd, ComboCatalog.KeyPairLast), fromL = PairCore.G(l.Cd, ComboCatalog.KeyPairLast);
             if (string.IsNullOrEmpty(fromR) || string.IsNullOrEmpty(fromL)) return;
             var a = fromR.Split('\u0002');
             var b = fromL.Split('\u0002');
             if (a.Length < 3 || b.Length < 3 || a[0] != l.Prefab || b[0] != r.Prefab) return;
-            if (a[1].Length > 0) c.m_customData["telririx_combo_p"] = a[1];
-            if (a[2].Length > 0) c.m_customData["telririx_combo_s"] = a[2];
+            if (a[1].Length > 0) c.m_customData[ComboCatalog.KeyP] = a[1];
+            if (a[2].Length > 0) c.m_customData[ComboCatalog.KeyS] = a[2];
         }
 
 
