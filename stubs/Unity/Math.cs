@@ -317,14 +317,38 @@ namespace UnityEngine
     // Column-major like the engine: m[row, column], GetColumn(3) is the translation.
     public struct Matrix4x4 : IEquatable<Matrix4x4>
     {
-        private float[] _m;
-
-        private float[] M { get { return _m ?? (_m = new float[16]); } }
+        public float m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33;
 
         public float this[int row, int column]
         {
-            get { return _m == null ? 0f : _m[row + column * 4]; }
-            set { M[row + column * 4] = value; }
+            get { return this[row + column * 4]; }
+            set { this[row + column * 4] = value; }
+        }
+
+        public float this[int i]
+        {
+            get
+            {
+                switch (i)
+                {
+                    case 0: return m00; case 1: return m10; case 2: return m20; case 3: return m30;
+                    case 4: return m01; case 5: return m11; case 6: return m21; case 7: return m31;
+                    case 8: return m02; case 9: return m12; case 10: return m22; case 11: return m32;
+                    case 12: return m03; case 13: return m13; case 14: return m23; case 15: return m33;
+                    default: throw new IndexOutOfRangeException("Invalid matrix index!");
+                }
+            }
+            set
+            {
+                switch (i)
+                {
+                    case 0: m00 = value; break; case 1: m10 = value; break; case 2: m20 = value; break; case 3: m30 = value; break;
+                    case 4: m01 = value; break; case 5: m11 = value; break; case 6: m21 = value; break; case 7: m31 = value; break;
+                    case 8: m02 = value; break; case 9: m12 = value; break; case 10: m22 = value; break; case 11: m32 = value; break;
+                    case 12: m03 = value; break; case 13: m13 = value; break; case 14: m23 = value; break; case 15: m33 = value; break;
+                    default: throw new IndexOutOfRangeException("Invalid matrix index!");
+                }
+            }
         }
 
         public static Matrix4x4 zero { get { return new Matrix4x4(); } }
@@ -441,7 +465,7 @@ namespace UnityEngine
 
         public bool Equals(Matrix4x4 o)
         {
-            for (int i = 0; i < 16; i++) if (this[i % 4, i / 4] != o[i % 4, i / 4]) return false;
+            for (int i = 0; i < 16; i++) if (this[i] != o[i]) return false;
             return true;
         }
         public override bool Equals(object o) { return o is Matrix4x4 && Equals((Matrix4x4)o); }
