@@ -1044,13 +1044,13 @@ namespace ValheimArmory
                     foreach (var opt in opts)
                     {
                         // Locked options are filtered by the display mode. Hidden drops them.
-                        // Needs drops locked non-twin moves only when none of their tracks is this
+                        // Grouped drops locked non-twin moves only when none of their tracks is this
                         // weapon's own or already used by the player, and it collects those tracks
                         // for the hint lines below.
                         if (opt.Locked && AttackUnlocks.Active)
                         {
                             if (mode == AttackUnlocks.Display.Hidden) continue;
-                            if (mode == AttackUnlocks.Display.Needs)
+                            if (mode == AttackUnlocks.Display.Grouped)
                             {
                                 var tk = AttackUnlocks.TracksOf(opt.Row).ToList();
                                 if (!AttackUnlocks.IsTwin(opt.Row) && tk.Count > 0

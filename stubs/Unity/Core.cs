@@ -270,6 +270,12 @@ namespace UnityEngine
             return null;
         }
 
+        public Component GetComponent(string type)
+        {
+            foreach (Component c in _components) if (c.GetType().Name == type && !IsNull(c)) return c;
+            return null;
+        }
+
         public T[] GetComponents<T>()
         {
             List<T> list = new List<T>();
@@ -330,6 +336,7 @@ namespace UnityEngine
 
         public T GetComponent<T>() { return _go.GetComponent<T>(); }
         public Component GetComponent(Type type) { return _go.GetComponent(type); }
+        public Component GetComponent(string type) { return _go.GetComponent(type); }
         public T[] GetComponents<T>() { return _go.GetComponents<T>(); }
         public T GetComponentInChildren<T>() { return _go.GetComponentInChildren<T>(false); }
         public T GetComponentInChildren<T>(bool includeInactive) { return _go.GetComponentInChildren<T>(includeInactive); }
