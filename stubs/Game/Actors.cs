@@ -335,8 +335,7 @@ public class HitData
             m_pickaxe *= multiplier; m_fire *= multiplier; m_frost *= multiplier; m_lightning *= multiplier; m_poison *= multiplier; m_spirit *= multiplier;
         }
 
-        // Chop and pickaxe damage only count against trees and rocks.
-        public float GetTotalDamage() { return m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit; }
+        public float GetTotalDamage() { return m_damage + m_blunt + m_slash + m_pierce + m_chop + m_pickaxe + m_fire + m_frost + m_lightning + m_poison + m_spirit; }
     }
 
     public DamageTypes m_damage;
@@ -470,36 +469,67 @@ public class SEMan
     }
 }
 
+// What a rock or tree takes from a hit: nothing below its tool tier, else the damage after its resistances.
+internal static class ToolTarget
+{
+    internal static float Take(HitData hit, HitData.DamageModifiers mods, int minToolTier)
+    {
+        if (hit.m_toolTier < minToolTier) return 0f;
+        hit.ApplyResistance(mods, out _);
+        return hit.m_damage.GetTotalDamage();
+    }
+}
+
 public enum DestructibleType { None = 0, Default = 1, Tree = 2, Character = 4, Everything = 7 }
 
 public class Destructible : MonoBehaviour
 {
     public HitData.DamageModifiers m_damages;
     public int m_minToolTier;
+    public float m_health = 100f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Damage(HitData hit) { m_health -= ToolTarget.Take(hit, m_damages, m_minToolTier); }
 }
 
 public class MineRock : MonoBehaviour
 {
     public HitData.DamageModifiers m_damageModifiers;
     public int m_minToolTier;
+    public float m_health = 100f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Damage(HitData hit) { m_health -= ToolTarget.Take(hit, m_damageModifiers, m_minToolTier); }
 }
 
 public class MineRock5 : MonoBehaviour
 {
     public HitData.DamageModifiers m_damageModifiers;
     public int m_minToolTier;
+    public float m_health = 100f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Damage(HitData hit) { m_health -= ToolTarget.Take(hit, m_damageModifiers, m_minToolTier); }
 }
 
 public class TreeBase : MonoBehaviour
 {
     public HitData.DamageModifiers m_damageModifiers;
     public int m_minToolTier;
+    public float m_health = 100f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Damage(HitData hit) { m_health -= ToolTarget.Take(hit, m_damageModifiers, m_minToolTier); }
 }
 
 public class TreeLog : MonoBehaviour
 {
     public HitData.DamageModifiers m_damages;
     public int m_minToolTier;
+    public float m_health = 100f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Damage(HitData hit) { m_health -= ToolTarget.Take(hit, m_damages, m_minToolTier); }
 }
 
 public class Game : MonoBehaviour

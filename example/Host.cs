@@ -1,0 +1,122 @@
+// Host example: does BepInEx's part (loads RenvitroCore, then the add-on) and the game's part
+// (item database, a local player with weapons in the bag, the inventory window, the frame loop).
+using System;
+using BepInEx;
+using BepInEx.Bootstrap;
+using RenvitroCore;
+using UnityEngine;
+using ValheimArmory;
+
+public static class Host
+{
+    public static CombatPlugin Plugin;
+    public static Player Player;
+
+    // Prefab name, type, skill, slash damage, chop damage, pickaxe damage, tool tier.
+    private static readonly object[][] Weapons =
+    {
+        new object[] { "SwordIron", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords, 55f, 0f, 0f, 2 },
+        new object[] { "AxeBronze", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Axes, 30f, 40f, 0f, 1 },
+        new object[] { "KnifeFlint", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Knives, 15f, 0f, 0f, 0 },
+        new object[] { "MaceBronze", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Clubs, 35f, 0f, 0f, 1 },
+        new object[] { "CrossbowArbalest", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Crossbows, 0f, 0f, 0f, 0 },
+        new object[] { "VA_Skyblad", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords, 70f, 0f, 0f, 3 },
+        new object[] { "VA_Skyblad", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords, 70f, 0f, 0f, 3 },
+    };
+
+    public static void Start()
+    {
+        // BepInEx: the hard dependency first, then the plug-in on its own GameObject.
+        CorePlugin.Load();
+        GameObject pluginGo = new GameObject("BepInEx_Manager");
+        pluginGo.SetActive(false);
+        Plugin = pluginGo.AddComponent<CombatPlugin>();
+        Chainloader.PluginInfos[CombatPlugin.GUID] = new PluginInfo { Metadata = new BepInPlugin(CombatPlugin.GUID, CombatPlugin.Name, CombatPlugin.Version), Instance = Plugin };
+        pluginGo.SetActive(true);
+
+        // The game: its item database, filled before it wakes.
+        GameObject dbGo = new GameObject("ObjectDB");
+        dbGo.SetActive(false);
+        ObjectDB db = dbGo.AddComponent<ObjectDB>();
+        GameObject prefabs = new GameObject("prefabs");
+        prefabs.SetActive(false);
+        foreach (object[] w in Weapons)
+        {
+            if (db.m_items.Exists(p => p.name == (string)w[0])) continue;
+            GameObject go = new GameObject((string)w[0]);
+            go.transform.SetParent(prefabs.transform, false);
+            GameObject attach = new GameObject("attach");
+            attach.transform.SetParent(go.transform, false);
+            attach.AddComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds(Vector3.zero, new Vector3(0.1f, 1f, 0.1f)) };
+            attach.AddComponent<MeshRenderer>();
+            ItemDrop.ItemData.SharedData s = go.AddComponent<ItemDrop>().m_itemData.m_shared;
+            s.m_name = "$item_" + ((string)w[0]).ToLowerInvariant();
+            s.m_itemType = (ItemDrop.ItemData.ItemType)w[1];
+            s.m_skillType = (Skills.SkillType)w[2];
+            s.m_damages.m_slash = (float)w[3];
+            s.m_damages.m_chop = (float)w[4];
+            s.m_damages.m_pickaxe = (float)w[5];
+            s.m_toolTier = (int)w[6];
+            s.m_useDurability = true;
+            s.m_attack.m_attackAnimation = "swing_longsword";
+            s.m_attack.m_attackChainLevels = 3;
+            s.m_secondaryAttack.m_attackAnimation = "sword_secondary";
+            if (s.m_itemType == ItemDrop.ItemData.ItemType.Bow)
+            {
+                s.m_attack.m_attackType = Attack.AttackType.Projectile;
+                s.m_attack.m_requiresReload = true;
+                s.m_attack.m_attackAnimation = "crossbow_fire";
+            }
+            db.m_items.Add(go);
+        }
+        dbGo.SetActive(true);
+
+        // The inventory window on the HUD canvas.
+        GameObject canvas = new GameObject("GUI", typeof(RectTransform));
+        canvas.AddComponent<Canvas>();
+        GameObject guiGo = new GameObject("Inventory_screen", typeof(RectTransform));
+        guiGo.transform.SetParent(canvas.transform, false);
+        guiGo.AddComponent<InventoryGui>();
+
+        // The local player, spawned as the game spawns it.
+        GameObject playerGo = new GameObject("Player");
+        playerGo.SetActive(false);
+        playerGo.AddComponent<ZNetView>();
+        playerGo.AddComponent<VisEquipment>();
+        Player = playerGo.AddComponent<Player>();
+        GameObject visual = new GameObject("Visual");
+        visual.transform.SetParent(playerGo.transform, false);
+        Animator anim = visual.AddComponent<Animator>();
+        anim.avatar = new Avatar();
+        visual.AddComponent<CharacterAnimEvent>();
+        VisEquipment vis = playerGo.GetComponent<VisEquipment>();
+        vis.m_rightHand = new GameObject("RightHand_Attach").transform;
+        vis.m_rightHand.SetParent(visual.transform, false);
+        vis.m_leftHand = new GameObject("LeftHand_Attach").transform;
+        vis.m_leftHand.SetParent(visual.transform, false);
+        playerGo.SetActive(true);
+        Player.m_localPlayer = Player;
+        Player.OnSpawned();
+        foreach (object[] w in Weapons)
+        {
+            ItemDrop.ItemData it = db.GetItemPrefab((string)w[0]).GetComponent<ItemDrop>().m_itemData.Clone();
+            it.m_dropPrefab = db.GetItemPrefab((string)w[0]);
+            Player.GetInventory().AddItem(it);
+        }
+        InventoryGui.instance.Show();
+    }
+
+    public static void Run(float seconds)
+    {
+        for (float t = 0f; t < seconds; t += 0.1f)
+        {
+            Frame.Step(0.1f);
+            Player.Tick(0.1f);
+        }
+    }
+
+    public static void Stop()
+    {
+        UnityEngine.Object.Destroy(Plugin.gameObject);
+    }
+}
