@@ -28,12 +28,21 @@ public static class Host
     {
         // BepInEx: the hard dependency first, then the plug-in on its own GameObject.
         CorePlugin.Load();
+        LoadPlugin();
+        StartGame();
+    }
+
+    public static void LoadPlugin()
+    {
         GameObject pluginGo = new GameObject("BepInEx_Manager");
         pluginGo.SetActive(false);
         Plugin = pluginGo.AddComponent<CombatPlugin>();
         Chainloader.PluginInfos[CombatPlugin.GUID] = new PluginInfo { Metadata = new BepInPlugin(CombatPlugin.GUID, CombatPlugin.Name, CombatPlugin.Version), Instance = Plugin };
         pluginGo.SetActive(true);
+    }
 
+    private static void StartGame()
+    {
         // The game: its item database, filled before it wakes.
         GameObject dbGo = new GameObject("ObjectDB");
         dbGo.SetActive(false);

@@ -304,8 +304,8 @@ namespace ValheimArmory.Duals
             if (PairCore.StyleOf(c) == style) { msg = "Already that moveset."; return true; }
             // The chain keys are removed from the old carrier before Recarry copies its data, so
             // the new carrier starts on the default chain.
-            c.m_customData.Remove("telririx_combo_p");
-            c.m_customData.Remove("telririx_combo_s");
+            c.m_customData.Remove(ComboCatalog.KeyP);
+            c.m_customData.Remove(ComboCatalog.KeyS);
             bool ok = Recarry(p, c, style, pi.R, pi.L, out msg);
             // The moveset name is appended to the carrier name that Recarry put in msg.
             if (ok) msg += ": " + StyleName(style);

@@ -130,6 +130,7 @@ public class Player : Humanoid
     public EffectList m_skillLevelupEffects = new EffectList();
     private float[] m_equipmentModifierValues = new float[1];
     private ItemDrop.ItemData m_weaponLoaded;
+    private float m_reloadTime;
     private Skills m_skills;
     private SEMan m_seman;
 
@@ -176,21 +177,22 @@ public class Player : Humanoid
             if (it.m_equipped) m_equipmentModifierValues[0] += it.m_shared.m_movementModifier;
     }
 
-    // A weapon that needs a reload is loaded after its reload time; equipping another one cancels it.
+    // A weapon that needs a reload is loaded after two seconds of reloading.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateWeaponLoading(ItemDrop.ItemData weapon, float dt)
     {
         if (weapon == null || !weapon.m_shared.m_attack.m_requiresReload || weapon == m_weaponLoaded) return;
-        SetWeaponLoaded(weapon);
+        m_reloadTime += dt;
+        if (m_reloadTime >= 2f) SetWeaponLoaded(weapon);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void SetWeaponLoaded(ItemDrop.ItemData weapon) { m_weaponLoaded = weapon; }
+    private void SetWeaponLoaded(ItemDrop.ItemData weapon) { m_weaponLoaded = weapon; m_reloadTime = 0f; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ResetLoadedWeapon() { m_weaponLoaded = null; }
 
-    private void CancelReloadAction() { }
+    private void CancelReloadAction() { m_reloadTime = 0f; }
 
     // Host call: one frame of the player's update.
     public void Tick(float dt)
