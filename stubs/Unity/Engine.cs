@@ -101,6 +101,7 @@ namespace UnityEngine
         private readonly Dictionary<HumanBodyBones, Transform> _bones = new Dictionary<HumanBodyBones, Transform>();
         private AnimatorStateInfo _current, _next;
         private bool _inTransition;
+        private AnimatorTransitionInfo _transition;
 
         public float speed { get; set; } = 1f;
         public Avatar avatar { get; set; }
@@ -117,7 +118,7 @@ namespace UnityEngine
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) { return _current; }
         public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) { return _next; }
-        public AnimatorTransitionInfo GetAnimatorTransitionInfo(int layerIndex) { return new AnimatorTransitionInfo { fullPathHash = _inTransition ? _current.fullPathHash : 0 }; }
+        public AnimatorTransitionInfo GetAnimatorTransitionInfo(int layerIndex) { return _transition; }
         public bool IsInTransition(int layerIndex) { return _inTransition; }
 
         // Host calls: map a bone, and put the animator in a state with a tag.
@@ -128,6 +129,14 @@ namespace UnityEngine
             _current = new AnimatorStateInfo { fullPathHash = StringToHash(state), tagHash = StringToHash(tag) };
             _next = default(AnimatorStateInfo);
             _inTransition = false;
+        }
+
+        // Host call: a blend from the current state into another, at a point of the blend (0..1).
+        public void SetTransition(string state, string tag, float normalizedTime)
+        {
+            _next = new AnimatorStateInfo { fullPathHash = StringToHash(state), tagHash = StringToHash(tag) };
+            _transition = new AnimatorTransitionInfo { fullPathHash = _current.fullPathHash ^ _next.fullPathHash, normalizedTime = normalizedTime };
+            _inTransition = true;
         }
     }
 
