@@ -171,6 +171,8 @@ public class UITooltip : MonoBehaviour
                 m_tooltip = new GameObject("UITooltip", typeof(RectTransform));
                 var bkg = new GameObject("Bkg", typeof(RectTransform));
                 bkg.transform.SetParent(m_tooltip.transform, false);
+                // The game's tooltip panel stacks topic and text with a vertical layout group.
+                bkg.AddComponent<UnityEngine.UI.VerticalLayoutGroup>();
                 var topic = new GameObject("Topic", typeof(RectTransform), typeof(TextMeshProUGUI));
                 topic.transform.SetParent(bkg.transform, false);
                 var text = new GameObject("Text", typeof(RectTransform), typeof(TextMeshProUGUI));

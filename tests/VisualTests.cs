@@ -1,0 +1,47 @@
+// How an equipped pair looks: a copy of each half in its hand, and the pair key on the player's ZDO.
+using System.Linq;
+using UnityEngine;
+using ValheimArmory.Duals;
+
+public class VisualTests
+{
+    private static Transform[] Halves(Transform hand, string prefab) =>
+        hand.GetComponentsInChildren<Transform>(true).Where(t => t.name == "vga_half_" + prefab).ToArray();
+
+    [Fact]
+    public void EquippedPairShowsEachHalfInItsHandAndPublishesItsKey()
+    {
+        Player p = Loaded.Player;
+        var before = new System.Collections.Generic.List<ItemDrop.ItemData>(p.GetInventory().GetAllItems());
+        VisEquipment vis = p.GetComponent<VisEquipment>();
+        ZDO zdo = p.GetComponent<ZNetView>().GetZDO();
+        ItemDrop.ItemData sword = Loaded.Give("SwordIron"), axe = Loaded.Give("AxeBronze");
+        Assert.True(DualPairs.Pair(p, sword, axe, out string msg), msg);
+        ItemDrop.ItemData c = p.GetInventory().GetAllItems().Find(PairCore.IsPair);
+        try
+        {
+            p.EquipItem(c);
+            Host.Run(0.5f);
+            Assert.Single(Halves(vis.m_rightHand, "SwordIron"));
+            Assert.Empty(Halves(vis.m_rightHand, "AxeBronze"));
+            Assert.Single(Halves(vis.m_leftHand, "AxeBronze"));
+            Assert.Empty(Halves(vis.m_leftHand, "SwordIron"));
+            string key = PairVisuals.KeyFor(c);
+            Assert.StartsWith("SwordIron|", key);
+            Assert.Equal(key, zdo.GetString(PairVisuals.ZKey));
+
+            p.UnequipItem(c);
+            Host.Run(0.5f);
+            Assert.Empty(Halves(vis.m_rightHand, "SwordIron"));
+            Assert.Empty(Halves(vis.m_leftHand, "AxeBronze"));
+            Assert.Equal("", zdo.GetString(PairVisuals.ZKey));
+        }
+        finally
+        {
+            p.UnequipItem(c);
+            c = p.GetInventory().GetAllItems().Find(PairCore.IsPair);
+            if (c != null) Assert.True(PairCore.Split(p, c, out msg), msg);
+            p.GetInventory().GetAllItems().RemoveAll(i => !before.Contains(i));
+        }
+    }
+}
