@@ -44,4 +44,33 @@ public class VisualTests
             p.GetInventory().GetAllItems().RemoveAll(i => !before.Contains(i));
         }
     }
+
+    [Fact]
+    public void DroppedOrHungPairShowsTheCrossedHalves()
+    {
+        Player p = Loaded.Player;
+        var before = new System.Collections.Generic.List<ItemDrop.ItemData>(p.GetInventory().GetAllItems());
+        ItemDrop.ItemData sword = Loaded.Give("SwordIron"), axe = Loaded.Give("AxeBronze");
+        Assert.True(DualPairs.Pair(p, sword, axe, out string msg), msg);
+        ItemDrop.ItemData c = p.GetInventory().GetAllItems().Find(PairCore.IsPair);
+        try
+        {
+            GameObject drop = Object.Instantiate(c.m_dropPrefab);
+            drop.GetComponent<ItemDrop>().m_itemData = c.Clone();
+            Host.Run(0.1f);
+            Assert.NotNull(drop.transform.Find("vga_pair_x"));
+
+            GameObject standGo = new GameObject("itemstand", typeof(ZNetView), typeof(ItemStand));
+            standGo.GetComponent<ItemStand>().SetItem(c);
+            Assert.Single(standGo.GetComponentsInChildren<Transform>(true), t => t.name == "vga_pair_x");
+            Object.Destroy(drop);
+            Object.Destroy(standGo);
+        }
+        finally
+        {
+            c = p.GetInventory().GetAllItems().Find(PairCore.IsPair);
+            if (c != null) Assert.True(PairCore.Split(p, c, out msg), msg);
+            p.GetInventory().GetAllItems().RemoveAll(i => !before.Contains(i));
+        }
+    }
 }

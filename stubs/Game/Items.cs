@@ -363,4 +363,11 @@ public class ItemStand : MonoBehaviour
         m_visualItem = Instantiate(attach != null ? attach.gameObject : prefab, transform, false);
         m_visualItem.SetActive(true);
     }
+
+    // Host call: hangs an item as the game does, its data into the stand's ZDO, then its visual.
+    public void SetItem(ItemDrop.ItemData item)
+    {
+        ItemDrop.SaveToZDO(item, m_nview.GetZDO());
+        SetVisualItem(item.m_dropPrefab.name.GetStableHashCode(), item.m_variant, item.m_quality, 0);
+    }
 }
