@@ -12,16 +12,16 @@ public static class Host
     public static CombatPlugin Plugin;
     public static Player Player;
 
-    // Prefab name, type, skill, slash damage, chop damage, pickaxe damage, tool tier.
+    // Prefab name, type, skill, slash damage, chop damage, pickaxe damage, tool tier, attack animation.
     private static readonly object[][] Weapons =
     {
-        new object[] { "SwordIron", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords, 55f, 0f, 0f, 2 },
-        new object[] { "AxeBronze", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Axes, 30f, 40f, 0f, 1 },
-        new object[] { "KnifeFlint", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Knives, 15f, 0f, 0f, 0 },
-        new object[] { "MaceBronze", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Clubs, 35f, 0f, 0f, 1 },
-        new object[] { "CrossbowArbalest", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Crossbows, 0f, 0f, 0f, 0 },
-        new object[] { "VA_Skyblad", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords, 70f, 0f, 0f, 3 },
-        new object[] { "VA_Skyblad", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords, 70f, 0f, 0f, 3 },
+        new object[] { "SwordIron", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords, 55f, 0f, 0f, 2, "swing_longsword" },
+        new object[] { "AxeBronze", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Axes, 30f, 40f, 0f, 1, "swing_axe" },
+        new object[] { "KnifeFlint", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Knives, 15f, 0f, 0f, 0, "knife_stab" },
+        new object[] { "MaceBronze", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Clubs, 35f, 0f, 0f, 1, "swing_longsword" },
+        new object[] { "CrossbowArbalest", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Crossbows, 0f, 0f, 0f, 0, "crossbow_fire" },
+        new object[] { "VA_Skyblad", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords, 70f, 0f, 0f, 3, "swing_longsword" },
+        new object[] { "VA_Skyblad", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords, 70f, 0f, 0f, 3, "swing_longsword" },
     };
 
     public static void Start()
@@ -67,14 +67,13 @@ public static class Host
             s.m_damages.m_pickaxe = (float)w[5];
             s.m_toolTier = (int)w[6];
             s.m_useDurability = true;
-            s.m_attack.m_attackAnimation = "swing_longsword";
+            s.m_attack.m_attackAnimation = (string)w[7];
             s.m_attack.m_attackChainLevels = 3;
             s.m_secondaryAttack.m_attackAnimation = "sword_secondary";
             if (s.m_itemType == ItemDrop.ItemData.ItemType.Bow)
             {
                 s.m_attack.m_attackType = Attack.AttackType.Projectile;
                 s.m_attack.m_requiresReload = true;
-                s.m_attack.m_attackAnimation = "crossbow_fire";
             }
             db.m_items.Add(go);
         }
