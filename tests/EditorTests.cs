@@ -77,6 +77,18 @@ public class EditorTests
                 Assert.StartsWith((i + 1) + ". " + ComboCatalog.Row(want[i]).Name, Caption("LinkP" + i));
             Assert.Contains(Texts(), t => t.StartsWith("PRIMARY") && t.Contains("(custom)"));
 
+            // Copy and paste carry the chain to another one-handed weapon.
+            Click("Copy");
+            ItemDrop.ItemData knife = Loaded.Bag("KnifeFlint")[0];
+            CombatStrip.PickComboWeapon(knife);
+            Host.Run(0.4f);
+            Click("Paste");
+            Assert.Contains("Pasted.", Texts());
+            Assert.Equal(stored, ComboCatalog.Read(knife, false));
+            Click("Reset");
+            CombatStrip.PickComboWeapon(sword);
+            Host.Run(0.4f);
+
             // Reset gives the weapon's own chain back.
             Click("Reset");
             Assert.Null(ComboCatalog.Read(sword, false));
