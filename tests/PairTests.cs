@@ -1,38 +1,67 @@
+using System.Linq;
+using HarmonyLib;
+using TMPro;
+using UnityEngine.UI;
 using ValheimArmory.Duals;
 
 public class PairTests
 {
+    private static Button Find(System.Func<Button, bool> match) =>
+        InventoryGui.instance.m_player.Find("VGA_CombatStrip").GetComponentsInChildren<Button>(false).First(match);
+
+    private static void Click(string name) => Press(Find(b => b.gameObject.name == name));
+
+    private static void Press(Button b)
+    {
+        b.onClick.Invoke();
+        Host.Run(0.4f);
+    }
+
+    // The bag's drag: pick an item up, then click a cell of the panel to drop it there.
+    private static void DropOn(ItemDrop.ItemData it, string cell)
+    {
+        Traverse.Create(InventoryGui.instance).Method("SetupDragItem", it, Loaded.Player.GetInventory(), 1).GetValue();
+        Click(cell);
+    }
+
+    private static ItemDrop.ItemData Carrier() => Loaded.Player.GetInventory().GetAllItems().Find(PairCore.IsPair);
+
     [Fact]
-    public void PairSwapRestyleSplitGivesBothWeaponsBack()
+    public void PanelPairsSwapsRestylesAndSplitsBackTheSameWeapons()
     {
         Player p = Loaded.Player;
         ItemDrop.ItemData sword = Loaded.Give("SwordIron"), axe = Loaded.Give("AxeBronze");
         sword.m_quality = 2; sword.m_durability = 77f; sword.m_customData["mine"] = "kept";
         int count = p.GetInventory().GetAllItems().Count;
+        Host.Run(0.4f);
 
-        Assert.True(DualPairs.Pair(p, sword, axe, out string msg), msg);
+        DropOn(sword, "VGA_Cell_Righthand");
+        DropOn(axe, "VGA_Cell_Lefthand");
+        Click("VGA_Btn_MakePair");
         Assert.Equal(count - 1, p.GetInventory().GetAllItems().Count);
-        ItemDrop.ItemData c = p.GetInventory().GetAllItems().Find(PairCore.IsPair);
-        PairInfo pi = PairCore.Get(c);
+        PairInfo pi = PairCore.Get(Carrier());
         Assert.Equal("SwordIron", pi.R.Prefab);
         Assert.Equal("AxeBronze", pi.L.Prefab);
         Assert.Equal(2, pi.R.Q);
 
-        Assert.True(DualPairs.SwapHands(p, c, out msg), msg);
-        c = p.GetInventory().GetAllItems().Find(PairCore.IsPair);
-        Assert.Equal("AxeBronze", PairCore.Get(c).R.Prefab);
-        Assert.True(DualPairs.SetStyle(p, c, PairStyle.TwinKnives, out msg), msg);
-        c = p.GetInventory().GetAllItems().Find(PairCore.IsPair);
-        Assert.Equal(PairStyle.Knives, PairCore.StyleOf(c));
-        Assert.Equal("AxeBronze", PairCore.Get(c).R.Prefab);
+        DropOn(Carrier(), "VGA_Cell_Righthand");
+        Click("VGA_Btn_SwapHands");
+        Assert.Equal("AxeBronze", PairCore.Get(Carrier()).R.Prefab);
+        DropOn(Carrier(), "VGA_Cell_Righthand");
+        Press(Find(b => b.GetComponentInChildren<TextMeshProUGUI>()?.text?.EndsWith("Knives") == true));
+        Assert.Equal(PairStyle.Knives, PairCore.StyleOf(Carrier()));
+        Assert.Equal("AxeBronze", PairCore.Get(Carrier()).R.Prefab);
 
-        Assert.True(PairCore.Split(p, c, out msg), msg);
-        Assert.Null(p.GetInventory().GetAllItems().Find(PairCore.IsPair));
+        DropOn(Carrier(), "VGA_Cell_Righthand");
+        Click("VGA_Btn_SeparatePair");
+        Assert.Null(Carrier());
         ItemDrop.ItemData back = System.Array.Find(Loaded.Bag("SwordIron"), i => i.m_customData.ContainsKey("mine"));
         Assert.Equal(2, back.m_quality);
         Assert.Equal(77f, back.m_durability);
         Assert.Equal("kept", back.m_customData["mine"]);
         Assert.Equal(count, p.GetInventory().GetAllItems().Count);
+        p.GetInventory().RemoveItem(back);
+        p.GetInventory().RemoveItem(Loaded.Bag("AxeBronze")[^1]);
     }
 
     [Fact]
