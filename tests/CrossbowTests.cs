@@ -23,6 +23,17 @@ public class CrossbowTests
         Host.Run(1f);
         Assert.False(IsLoaded(p));
         Assert.False(bow.m_customData.ContainsKey(ValheimArmory.Combat.CrossbowLoaded.Key));
+
+        // With the setting off the game's own behaviour stands: a switch unloads it.
+        ValheimArmory.Combat.CrossbowLoaded.Enabled.Value = false;
+        Host.Run(2.5f);
+        Assert.True(IsLoaded(p));
+        p.EquipItem(sword);
+        Host.Run(0.2f);
+        p.EquipItem(bow);
+        Host.Run(0.1f);
+        Assert.False(IsLoaded(p));
+        ValheimArmory.Combat.CrossbowLoaded.Enabled.Value = true;
         p.UnequipItem(bow);
     }
 }
