@@ -900,6 +900,8 @@ namespace ValheimArmory.Duals
             if (st.Atk != null) { st.Atk.m_specialHitSkill = st.SpecialSkill; st.Atk.m_specialHitType = st.SpecialType; st.Atk = null; }
             ActiveHand = null;
             _cur = null;
+            // A routed tool half struck, so it takes the wear.
+            if (_toolHalf != null) st.Hand = _toolHalf == st.Pi.LI ? Hand.Left : Hand.Right;
             _toolHalf = null;
             // Wear is 1 for an area pass and the half's own drain for melee, times the game rate.
             // Example: drain 1 and rate 1 take a half from 100 to 99. A half without durability

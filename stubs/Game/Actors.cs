@@ -234,6 +234,8 @@ public class Attack
     internal bool m_done;
     // Host side: who a melee hit lands on.
     public static Character s_target;
+    // Host side: the rock or tree a melee hit lands on when no character is targeted.
+    public static MonoBehaviour s_toolTarget;
 
     public Attack Clone() { return (Attack)MemberwiseClone(); }
     public ItemDrop.ItemData GetWeapon() { return m_weapon; }
@@ -272,11 +274,16 @@ public class Attack
 
     private void Hit()
     {
-        if (s_target == null || m_weapon == null) return;
+        if ((s_target == null && s_toolTarget == null) || m_weapon == null) return;
         HitData hit = new HitData { m_attacker = m_character, m_skill = m_weapon.m_shared.m_skillType, m_toolTier = (short)m_weapon.m_shared.m_toolTier };
         hit.m_damage = m_weapon.GetDamage();
         hit.m_damage.Modify(m_damageMultiplier);
-        s_target.Damage(hit);
+        if (s_target != null) s_target.Damage(hit);
+        else if (s_toolTarget is TreeBase tree) tree.Damage(hit);
+        else if (s_toolTarget is TreeLog log) log.Damage(hit);
+        else if (s_toolTarget is MineRock rock) rock.Damage(hit);
+        else if (s_toolTarget is MineRock5 rock5) rock5.Damage(hit);
+        else if (s_toolTarget is Destructible d) d.Damage(hit);
         if (m_weapon.m_shared.m_useDurability) m_weapon.m_durability -= m_weapon.m_shared.m_useDurabilityDrain;
     }
 }
