@@ -70,6 +70,45 @@ public class ChainTests
             return 0;
         });
 
+        // The editor's Try plays the whole stored chain at no stamina cost and with no damage.
+        With((p, sword, target) =>
+        {
+            Attack.s_target = target;
+            p.m_stamina = 50f;
+            float hp = target.m_health;
+            bool shown = InventoryGui.IsVisible();
+            var tried = new List<string>();
+            Attack last = null;
+            try
+            {
+                Assert.Null(ComboRuntime.Try(p, sword, false));
+                for (int i = 0; i < 60; i++)
+                {
+                    Host.Run(0.1f);
+                    Attack a = ComboRuntime.CurrentAttack(p);
+                    if (a != null && a != last) tried.Add(a.m_attackAnimation);
+                    last = a;
+                }
+            }
+            finally { if (shown) InventoryGui.instance.Show(); }
+            Assert.False(ComboRuntime.TryMode);
+            Assert.Equal(new[] { "swing_longsword1", "swing_longsword2", "swing_longsword0" }, tried);
+            Assert.Equal(hp, target.m_health);
+            Assert.Equal(50f, p.m_stamina);
+            return 0;
+        });
+
+        // With Combos off the sword swings its own attack, not the stored chain.
+        ComboRuntime.Enabled.Value = false;
+        try
+        {
+            var own = new List<string>();
+            string vanilla = With((p, sword, target) => { Swing(p, target, own); Swing(p, target, own); return sword.m_shared.m_attack.m_attackAnimation; });
+            Assert.Equal(new[] { vanilla, vanilla }, own);
+            Assert.DoesNotContain("swing_longsword1", own);
+        }
+        finally { ComboRuntime.Enabled.Value = true; }
+
         // Link 3 (x2) against a boss is held to MaxLinkDamageBoss, against a player to PvpPositionCap.
         float boss = ComboRuntime.MaxLinkDamageBoss.Value, pvp = ComboRuntime.PvpPositionCap.Value;
         ComboRuntime.MaxLinkDamageBoss.Value = 1f;

@@ -84,6 +84,39 @@ public class UnlockTests
             Assert.Equal(8, AttackUnlocks.PrimaryCap(p, sword));
             p.m_customData.Remove(AttackUnlocks.KSagaLinks);
 
+            // With the Saga keys set, a named finisher's full sequence (Wolf's Bite on a knife,
+            // four links: one Saga link on top of the base three) gives its buff to the player.
+            AttackUnlocks.Named bite = AttackUnlocks.NamedCombos.First(c => c.Id == "CMB_Ulfsbit");
+            ItemDrop.ItemData knife = Loaded.Give("KnifeFlint");
+            p.m_customData[AttackUnlocks.KSagaLinks] = "v1|ALL:1";
+            p.m_customData[AttackUnlocks.KSagaNamed] = "v1|" + bite.Id;
+            p.m_customData[AttackUnlocks.KLearned] = "v1|KN1,KN2,KN3,KNs";
+            ComboCatalog.Write(knife, false, bite.Seq);
+            p.EquipItem(knife);
+            try
+            {
+                List<AtkRow> chain = ComboCatalog.Effective(knife, false, p, out _);
+                Assert.Equal(bite.Seq, chain.Select(r => r.Key));
+                Assert.Null(AttackUnlocks.FinisherAt(p, chain, 2));
+                Assert.Same(bite, AttackUnlocks.FinisherAt(p, chain, 3));
+                for (int i = 0; i < bite.Seq.Length; i++)
+                {
+                    Assert.False(p.GetSEMan().HaveStatusEffect(bite.Name));
+                    p.m_stamina = 1000f;   // the untrained leap stab costs over 100
+                    Assert.True(p.StartAttack(null, false));
+                    Host.Run(1f);
+                }
+                Assert.True(p.GetSEMan().HaveStatusEffect(bite.Name));
+                Host.Run(bite.Ttl);
+                Assert.False(p.GetSEMan().HaveStatusEffect(bite.Name));
+            }
+            finally
+            {
+                p.UnequipItem(knife);
+                p.GetInventory().RemoveItem(knife);
+                foreach (string k in new[] { AttackUnlocks.KSagaLinks, AttackUnlocks.KSagaNamed, AttackUnlocks.KLearned }) p.m_customData.Remove(k);
+            }
+
             AttackUnlocks.Enabled.Value = false;
             try
             {
