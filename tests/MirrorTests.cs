@@ -1,7 +1,9 @@
 using Unity.Collections;
 using UnityEngine;
 using UnityEngine.Animations;
+using System.Linq;
 using ValheimArmory.Combat;
+using ValheimArmory.Duals;
 
 public class MirrorTests
 {
@@ -47,8 +49,15 @@ public class MirrorRigTests
         MirrorRig rig = p.GetComponent<MirrorRig>();
         Animator anim = p.GetComponentInChildren<Animator>();
         int received = MirrorNet.Received;
+        ItemDrop.ItemData right = Loaded.Give("SwordIron"), left = Loaded.Give("SwordIron");
+        Assert.True(DualPairs.Pair(p, right, left, out string msg), msg);
+        ItemDrop.ItemData pair = p.GetInventory().GetAllItems().Find(PairCore.IsPair);
+        ComboCatalog.Write(pair, false, new[] { "SW1m", null, null, null, null, null, null, null });
+        p.EquipItem(pair);
+        float stamina = p.m_stamina;
 
-        MirrorNet.Send(p, true, 3);
+        // A mirrored link sends the mirror request, and the attack state takes it.
+        Assert.True(p.StartAttack(null, false));
         Assert.Equal(received + 1, MirrorNet.Received);
         anim.SetTransition("swing1", "attack", 0.5f);
         Host.Run(0.1f);
@@ -62,6 +71,21 @@ public class MirrorRigTests
         Host.Run(0.1f);
         Assert.Equal(0f, rig.Weight);
 
+        // With Mirroring off the link goes out unmirrored.
+        MirrorRig.Enabled.Value = false;
+        Host.Run(1f);
+        Assert.True(p.StartAttack(null, false));
+        anim.SetTransition("swing1", "attack", 0.5f);
+        Host.Run(0.1f);
+        Assert.False(rig.NextMirror);
+        anim.SetState("idle", "");
+        MirrorRig.Enabled.Value = true;
+        p.UnequipItem(pair);
+        Assert.True(PairCore.Split(p, pair, out msg), msg);
+        foreach (ItemDrop.ItemData it in Loaded.Bag("SwordIron").Skip(1)) p.GetInventory().RemoveItem(it);
+        p.m_stamina = stamina;
+
+        // A request that no attack state takes within a second lapses.
         MirrorNet.Send(p, true, 3);
         Host.Run(1.3f);
         anim.SetTransition("swing2", "attack", 0.5f);
