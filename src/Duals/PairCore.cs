@@ -53,11 +53,6 @@ namespace ValheimArmory.Duals
         public int Var;
         /// <summary>The weapon's own custom data (its enchantment, name, chains, ...).</summary>
         public Dictionary<string, string> Cd = new Dictionary<string, string>();
-        /// <summary>
-        /// Item fields outside the ones above that the game keeps per item (crafter, picked up),
-        /// as "field=value;..." text, put back on the weapon when it is rebuilt. Empty when none.
-        /// </summary>
-        public string Patch = "";
     }
 
     /// <summary>What PairCore.Get reads back from a carrier.</summary>
@@ -245,7 +240,6 @@ namespace ValheimArmory.Duals
                 WL = it.m_worldLevel,
                 Var = it.m_variant,
                 Cd = new Dictionary<string, string>(it.m_customData ?? new Dictionary<string, string>()),
-                Patch = CapturePatch(it),
             };
         }
 
@@ -366,7 +360,6 @@ namespace ValheimArmory.Duals
             it.m_worldLevel = h.WL;
             it.m_variant = h.Var;
             it.m_customData = new Dictionary<string, string>(h.Cd ?? new Dictionary<string, string>());
-            ApplyPatch(it, h.Patch);
             return it;
         }
 
@@ -513,7 +506,7 @@ namespace ValheimArmory.Duals
 
         // ------------------------------------------------------------------ record format
         //
-        // A half record is "v1|prefab|Q|Dur|WL|Var|patch|data" where data is "key=value;..." of the
+        // A half record is "v1|prefab|Q|Dur|WL|Var|data" where data is "key=value;..." of the
         // half's custom data. Prefab, keys and values escape '%', '|', ';' and '=' as %25, %7C,
         // %3B and %3D, so no field holds a raw separator. Numbers use the invariant culture.
 
@@ -525,7 +518,6 @@ namespace ValheimArmory.Duals
             sb.Append('|').Append(h.Dur.ToString("R", IC));
             sb.Append('|').Append(h.WL.ToString(IC));
             sb.Append('|').Append(h.Var.ToString(IC));
-            sb.Append('|').Append(Esc(h.Patch ?? ""));
             sb.Append('|').Append(Pairs(h.Cd));
             return sb.ToString();
         }
@@ -534,15 +526,14 @@ namespace ValheimArmory.Duals
         {
             if (string.IsNullOrEmpty(rec)) return null;
             var f = rec.Split('|');
-            if (f.Length < 8 || f[0] != RecordTag) return null;
+            if (f.Length < 7 || f[0] != RecordTag) return null;
             var h = new Half { Prefab = Unesc(f[1]) };
             if (string.IsNullOrEmpty(h.Prefab)) return null;
             int.TryParse(f[2], NumberStyles.Integer, IC, out h.Q);
             float.TryParse(f[3], NumberStyles.Float, IC, out h.Dur);
             int.TryParse(f[4], NumberStyles.Integer, IC, out h.WL);
             int.TryParse(f[5], NumberStyles.Integer, IC, out h.Var);
-            h.Patch = Unesc(f[6]);
-            h.Cd = Unpairs(f[7]);
+            h.Cd = Unpairs(f[6]);
             return h;
         }
 
@@ -605,34 +596,6 @@ namespace ValheimArmory.Duals
                 else sb.Append(s[i]);
             }
             return sb.ToString();
-        }
-
-        // Extra per-item fields of the game's item data, read and written by name where present.
-        static readonly string[] PatchFields = { "m_crafterID", "m_crafterName", "m_pickedUp" };
-
-        static string CapturePatch(ItemDrop.ItemData it)
-        {
-            var d = new Dictionary<string, string>();
-            foreach (var name in PatchFields)
-            {
-                var f = typeof(ItemDrop.ItemData).GetField(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-                if (f == null) continue;
-                var v = f.GetValue(it);
-                if (v != null) d[name] = Convert.ToString(v, IC);
-            }
-            return Pairs(d);
-        }
-
-        static void ApplyPatch(ItemDrop.ItemData it, string patch)
-        {
-            if (string.IsNullOrEmpty(patch)) return;
-            foreach (var kv in Unpairs(patch))
-            {
-                var f = typeof(ItemDrop.ItemData).GetField(kv.Key, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-                if (f == null || Array.IndexOf(PatchFields, kv.Key) < 0) continue;
-                try { f.SetValue(it, Convert.ChangeType(kv.Value, f.FieldType, IC)); }
-                catch { }
-            }
         }
 
         // ------------------------------------------------------------------ registration
@@ -735,7 +698,6 @@ namespace ValheimArmory.Duals
             Made[name] = go;
             CarrierShared.Add(s);
             PrefabIsPair.Remove(go.GetInstanceID());
-            RegisterInScene(go);
             return true;
         }
 
@@ -756,32 +718,6 @@ namespace ValheimArmory.Duals
                 if (kv.Value != null && db.GetItemPrefab(kv.Key) == null) byHash[kv.Key.GetStableHashCode()] = kv.Value;
         }
 
-        /// <summary>
-        /// A carrier dropped on the ground or placed on a stand is a networked object, so the
-        /// network scene has to know its prefab too. Looked up by name, as that scene is not
-        /// needed for anything else here.
-        /// </summary>
-        static void RegisterInScene(GameObject go)
-        {
-            try
-            {
-                var t = AccessTools.TypeByName("ZNetScene");
-                if (t == null) return;
-                var scene = AccessTools.Property(t, "instance")?.GetValue(null, null) ?? AccessTools.Field(t, "s_instance")?.GetValue(null);
-                if (scene == null) return;
-                AddToScene(t, scene, go);
-            }
-            catch (Exception e) { DualPairs.LogOnce("znetscene", e); }
-        }
-
-        static void AddToScene(Type t, object scene, GameObject go)
-        {
-            var list = AccessTools.Field(t, "m_prefabs")?.GetValue(scene) as List<GameObject>;
-            if (list != null && !list.Contains(go)) list.Add(go);
-            var named = AccessTools.Field(t, "m_namedPrefabs")?.GetValue(scene) as Dictionary<int, GameObject>;
-            if (named != null) named[go.name.GetStableHashCode()] = go;
-        }
-
         [HarmonyPatch(typeof(ObjectDB), "Awake")]
         static class ObjectDbAwakePatch
         {
@@ -795,24 +731,6 @@ namespace ValheimArmory.Duals
                     RegisterCarriers(__instance);
                 }
                 catch (Exception e) { DualPairs.LogOnce("register pair items", e); }
-            }
-        }
-
-        /// <summary>When the network scene starts after the database, the carriers made so far join it.</summary>
-        [HarmonyPatch]
-        static class SceneAwakePatch
-        {
-            static MethodBase Target() => AccessTools.TypeByName("ZNetScene") is Type t ? AccessTools.DeclaredMethod(t, "Awake") : null;
-            static bool Prepare() => Target() != null;
-            static MethodBase TargetMethod() => Target();
-            static void Postfix(object __instance)
-            {
-                try
-                {
-                    foreach (var go in Made.Values)
-                        if (go != null) AddToScene(__instance.GetType(), __instance, go);
-                }
-                catch (Exception e) { DualPairs.LogOnce("znetscene", e); }
             }
         }
     }
