@@ -103,6 +103,10 @@ public static class Host
         vis.m_rightHand.SetParent(visual.transform, false);
         vis.m_leftHand = new GameObject("LeftHand_Attach").transform;
         vis.m_leftHand.SetParent(visual.transform, false);
+        vis.m_backMelee = new GameObject("BackOneHanded_Attach").transform;
+        vis.m_backMelee.SetParent(visual.transform, false);
+        vis.m_backTool = new GameObject("BackTool_Attach").transform;
+        vis.m_backTool.SetParent(visual.transform, false);
         playerGo.SetActive(true);
         Player.m_localPlayer = Player;
         Player.OnSpawned();

@@ -30,8 +30,17 @@ public class VisualTests
             Assert.StartsWith("SwordIron|", key);
             Assert.Equal(key, zdo.GetString(PairVisuals.ZKey));
 
+            // Sheathed: both halves hang on the back, none in the hands.
+            p.HideHandItems();
+            Host.Run(0.5f);
+            Assert.Empty(Halves(vis.m_rightHand, "SwordIron"));
+            Assert.Single(Halves(vis.m_backMelee, "SwordIron"));
+            Assert.Single(Halves(vis.m_backTool, "AxeBronze"));
+
             p.UnequipItem(c);
             Host.Run(0.5f);
+            Assert.Empty(Halves(vis.m_backMelee, "SwordIron"));
+            Assert.Empty(Halves(vis.m_backTool, "AxeBronze"));
             Assert.Empty(Halves(vis.m_rightHand, "SwordIron"));
             Assert.Empty(Halves(vis.m_leftHand, "AxeBronze"));
             Assert.Equal("", zdo.GetString(PairVisuals.ZKey));

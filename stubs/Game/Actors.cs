@@ -92,7 +92,9 @@ public class Humanoid : Character
 
     private void SetVisual()
     {
-        if (m_visEquipment != null) m_visEquipment.SetRightItem(m_rightItem?.m_dropPrefab != null ? m_rightItem.m_dropPrefab.name : "");
+        if (m_visEquipment == null) return;
+        m_visEquipment.SetRightItem(m_rightItem?.m_dropPrefab != null ? m_rightItem.m_dropPrefab.name : "");
+        m_visEquipment.SetBackItem(m_hiddenRightItem?.m_dropPrefab != null ? m_hiddenRightItem.m_dropPrefab.name : "");
     }
 
     // Clones the weapon's attack and starts it when the character has the stamina for it.
@@ -382,20 +384,27 @@ public class VisEquipment : MonoBehaviour
 {
     public Transform m_rightHand, m_leftHand, m_backMelee, m_backTwohandedMelee, m_backAtgeir, m_backTool, m_backShield, m_backBow;
     public SkinnedMeshRenderer m_bodyModel;
-    private GameObject m_rightItemInstance;
-    private string m_rightItem = "";
+    private GameObject m_rightItemInstance, m_backItemInstance;
+    private string m_rightItem = "", m_backItem = "";
 
     // Builds the held copy of the named item under the right hand, as the game does on equip.
     public void SetRightItem(string name)
     {
-        if (name == m_rightItem) return;
-        m_rightItem = name;
-        if (m_rightItemInstance != null) UnityEngine.Object.Destroy(m_rightItemInstance);
-        m_rightItemInstance = null;
-        if (name.Length == 0) return;
-        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
-        if (prefab != null) m_rightItemInstance = AttachItem(prefab.name.GetStableHashCode(), 0, m_rightHand);
-        SetWeaponTrails(false);
+        if (Attach(name, ref m_rightItem, ref m_rightItemInstance, m_rightHand, false)) SetWeaponTrails(false);
+    }
+
+    // A sheathed weapon hangs on the back.
+    public void SetBackItem(string name) { Attach(name, ref m_backItem, ref m_backItemInstance, m_backMelee, true); }
+
+    private bool Attach(string name, ref string current, ref GameObject instance, Transform joint, bool back)
+    {
+        if (name == current) return false;
+        current = name;
+        if (instance != null) UnityEngine.Object.Destroy(instance);
+        instance = null;
+        GameObject prefab = name.Length > 0 && ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
+        if (prefab != null) instance = AttachItem(prefab.name.GetStableHashCode(), 0, joint, true, back);
+        return true;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
