@@ -21,8 +21,7 @@ public class CardTests
         Player p = Loaded.Player;
         var before = new System.Collections.Generic.List<ItemDrop.ItemData>(p.GetInventory().GetAllItems());
         ItemDrop.ItemData sword = Loaded.Give("SwordIron"), axe = Loaded.Give("AxeBronze");
-        Assert.True(DualPairs.Pair(p, sword, axe, out string msg), msg);
-        ItemDrop.ItemData c = p.GetInventory().GetAllItems().Find(PairCore.IsPair);
+        ItemDrop.ItemData c = Loaded.Pair(sword, axe);
         var go = new GameObject("slot", typeof(RectTransform));
         UITooltip ui = go.AddComponent<UITooltip>();
         try
@@ -52,9 +51,7 @@ public class CardTests
         finally
         {
             Object.Destroy(go);
-            c = p.GetInventory().GetAllItems().Find(PairCore.IsPair);
-            if (c != null) Assert.True(PairCore.Split(p, c, out msg), msg);
-            p.GetInventory().GetAllItems().RemoveAll(i => !before.Contains(i));
+            Loaded.Restore(before);
         }
     }
 }

@@ -10,23 +10,14 @@ using ValheimArmory.Duals;
 
 public class EditorTests
 {
-    private static Transform Strip() => InventoryGui.instance.m_player.Find("VGA_CombatStrip");
+    private static Button Btn(string name) => Loaded.Button("VGA_Btn_" + name);
 
-    private static Button Btn(string name) =>
-        Strip().GetComponentsInChildren<Button>(false).FirstOrDefault(b => b.gameObject.name == "VGA_Btn_" + name);
-
-    private static void Click(string name)
-    {
-        Button b = Btn(name);
-        Assert.True(b != null, "no button VGA_Btn_" + name);
-        b.onClick.Invoke();
-        Host.Run(0.4f);
-    }
+    private static void Click(string name) => Loaded.Press(Btn(name));
 
     private static string Caption(string name) => Btn(name).GetComponentInChildren<TextMeshProUGUI>(true).text;
 
     private static IEnumerable<string> Texts() =>
-        Strip().GetComponentsInChildren<TextMeshProUGUI>(false).Select(t => t.text);
+        Loaded.Strip().GetComponentsInChildren<TextMeshProUGUI>(false).Select(t => t.text);
 
     [Fact]
     public void EditorSetsAThreeLinkChainThatIsStoredAndShownAfterARebuild()
@@ -36,7 +27,7 @@ public class EditorTests
         try
         {
             Host.Run(0.4f);
-            Assert.NotNull(Strip());
+            Assert.NotNull(Loaded.Strip());
             CombatStrip.PickComboWeapon(sword);
             Host.Run(0.4f);
             Assert.Same(sword, CombatStrip.ComboWeapon);
@@ -171,8 +162,7 @@ public class EditorTests
         ItemDrop.ItemData r = Loaded.Give("SwordIron"), l = Loaded.Give("KnifeFlint");
         r.m_customData["editor_test"] = "1";
         l.m_customData["editor_test"] = "1";
-        Assert.True(DualPairs.Pair(p, r, l, out string msg), msg);
-        ItemDrop.ItemData pair = p.GetInventory().GetAllItems().Find(PairCore.IsPair);
+        ItemDrop.ItemData pair = Loaded.Pair(r, l);
         try
         {
             Assert.Equal(WClass.Pair, ComboCatalog.ClassOf(pair));
@@ -183,7 +173,7 @@ public class EditorTests
         }
         finally
         {
-            Assert.True(PairCore.Split(p, pair, out msg), msg);
+            Assert.True(PairCore.Split(p, pair, out string msg), msg);
             foreach (var it in p.GetInventory().GetAllItems().Where(i => i.m_customData.ContainsKey("editor_test")).ToList())
                 p.GetInventory().RemoveItem(it);
         }

@@ -50,8 +50,7 @@ public class MirrorRigTests
         Animator anim = p.GetComponentInChildren<Animator>();
         int received = MirrorNet.Received;
         ItemDrop.ItemData right = Loaded.Give("SwordIron"), left = Loaded.Give("SwordIron");
-        Assert.True(DualPairs.Pair(p, right, left, out string msg), msg);
-        ItemDrop.ItemData pair = p.GetInventory().GetAllItems().Find(PairCore.IsPair);
+        ItemDrop.ItemData pair = Loaded.Pair(right, left);
         ComboCatalog.Write(pair, false, new[] { "SW1m", null, null, null, null, null, null, null });
         p.EquipItem(pair);
         float stamina = p.m_stamina;
@@ -81,7 +80,7 @@ public class MirrorRigTests
         anim.SetState("idle", "");
         MirrorRig.Enabled.Value = true;
         p.UnequipItem(pair);
-        Assert.True(PairCore.Split(p, pair, out msg), msg);
+        Assert.True(PairCore.Split(p, pair, out string msg), msg);
         foreach (ItemDrop.ItemData it in Loaded.Bag("SwordIron").Skip(1)) p.GetInventory().RemoveItem(it);
         p.m_stamina = stamina;
 

@@ -7,8 +7,7 @@ public class PairFightTests
     {
         sword = Loaded.Give("SwordIron");
         axe = Loaded.Give("AxeBronze");
-        Assert.True(DualPairs.Pair(p, sword, axe, out string msg), msg);
-        return p.GetInventory().GetAllItems().Find(PairCore.IsPair);
+        return Loaded.Pair(sword, axe);
     }
 
     private static void Remove(Player p, ItemDrop.ItemData c)
@@ -80,7 +79,7 @@ public class PairFightTests
         Assert.Equal('A', ComboCatalog.CycleHand(c, false, 0));
 
         Assert.True(DualPairs.SwapHands(p, c, out string msg), msg);
-        c = p.GetInventory().GetAllItems().Find(PairCore.IsPair);
+        c = Loaded.Carrier();
         Assert.Equal(axe.GetDamage().GetTotalDamage(), c.GetDamage().GetTotalDamage());
         Remove(p, c);
 
@@ -96,8 +95,7 @@ public class PairFightTests
             DualPairs.TwoHandPairs.Value = true;
             DualPairs.TwoHandDamage.Value = 0.5f;
             ItemDrop.ItemData mace = Loaded.Give("MaceBronze"), blade = Loaded.Give("SwordIron");
-            Assert.True(DualPairs.Pair(p, mace, blade, out msg), msg);
-            c = p.GetInventory().GetAllItems().Find(PairCore.IsPair);
+            c = Loaded.Pair(mace, blade);
             Assert.Equal(0.5f * mace.GetDamage().GetTotalDamage(), c.GetDamage().GetTotalDamage());
             Assert.True(PairCore.Split(p, c, out msg), msg);
             p.GetInventory().RemoveItem(Loaded.Bag("MaceBronze")[^1]);

@@ -1,30 +1,15 @@
-using System.Linq;
 using HarmonyLib;
 using TMPro;
-using UnityEngine.UI;
 using ValheimArmory.Duals;
 
 public class PairTests
 {
-    private static Button Find(System.Func<Button, bool> match) =>
-        InventoryGui.instance.m_player.Find("VGA_CombatStrip").GetComponentsInChildren<Button>(false).First(match);
-
-    private static void Click(string name) => Press(Find(b => b.gameObject.name == name));
-
-    private static void Press(Button b)
-    {
-        b.onClick.Invoke();
-        Host.Run(0.4f);
-    }
-
     // The bag's drag: pick an item up, then click a cell of the panel to drop it there.
     private static void DropOn(ItemDrop.ItemData it, string cell)
     {
         Traverse.Create(InventoryGui.instance).Method("SetupDragItem", it, Loaded.Player.GetInventory(), 1).GetValue();
-        Click(cell);
+        Loaded.Press(Loaded.Button(cell));
     }
-
-    private static ItemDrop.ItemData Carrier() => Loaded.Player.GetInventory().GetAllItems().Find(PairCore.IsPair);
 
     [Fact]
     public void PanelPairsSwapsRestylesAndSplitsBackTheSameWeapons()
@@ -37,24 +22,24 @@ public class PairTests
 
         DropOn(sword, "VGA_Cell_Righthand");
         DropOn(axe, "VGA_Cell_Lefthand");
-        Click("VGA_Btn_MakePair");
+        Loaded.Press(Loaded.Button("VGA_Btn_MakePair"));
         Assert.Equal(count - 1, p.GetInventory().GetAllItems().Count);
-        PairInfo pi = PairCore.Get(Carrier());
+        PairInfo pi = PairCore.Get(Loaded.Carrier());
         Assert.Equal("SwordIron", pi.R.Prefab);
         Assert.Equal("AxeBronze", pi.L.Prefab);
         Assert.Equal(2, pi.R.Q);
 
-        DropOn(Carrier(), "VGA_Cell_Righthand");
-        Click("VGA_Btn_SwapHands");
-        Assert.Equal("AxeBronze", PairCore.Get(Carrier()).R.Prefab);
-        DropOn(Carrier(), "VGA_Cell_Righthand");
-        Press(Find(b => b.GetComponentInChildren<TextMeshProUGUI>()?.text?.EndsWith("Knives") == true));
-        Assert.Equal(PairStyle.Knives, PairCore.StyleOf(Carrier()));
-        Assert.Equal("AxeBronze", PairCore.Get(Carrier()).R.Prefab);
+        DropOn(Loaded.Carrier(), "VGA_Cell_Righthand");
+        Loaded.Press(Loaded.Button("VGA_Btn_SwapHands"));
+        Assert.Equal("AxeBronze", PairCore.Get(Loaded.Carrier()).R.Prefab);
+        DropOn(Loaded.Carrier(), "VGA_Cell_Righthand");
+        Loaded.Press(Loaded.Button(b => b.GetComponentInChildren<TextMeshProUGUI>()?.text?.EndsWith("Knives") == true));
+        Assert.Equal(PairStyle.Knives, PairCore.StyleOf(Loaded.Carrier()));
+        Assert.Equal("AxeBronze", PairCore.Get(Loaded.Carrier()).R.Prefab);
 
-        DropOn(Carrier(), "VGA_Cell_Righthand");
-        Click("VGA_Btn_SeparatePair");
-        Assert.Null(Carrier());
+        DropOn(Loaded.Carrier(), "VGA_Cell_Righthand");
+        Loaded.Press(Loaded.Button("VGA_Btn_SeparatePair"));
+        Assert.Null(Loaded.Carrier());
         ItemDrop.ItemData back = System.Array.Find(Loaded.Bag("SwordIron"), i => i.m_customData.ContainsKey("mine"));
         Assert.Equal(2, back.m_quality);
         Assert.Equal(77f, back.m_durability);

@@ -16,8 +16,7 @@ public class VisualTests
         VisEquipment vis = p.GetComponent<VisEquipment>();
         ZDO zdo = p.GetComponent<ZNetView>().GetZDO();
         ItemDrop.ItemData sword = Loaded.Give("SwordIron"), axe = Loaded.Give("AxeBronze");
-        Assert.True(DualPairs.Pair(p, sword, axe, out string msg), msg);
-        ItemDrop.ItemData c = p.GetInventory().GetAllItems().Find(PairCore.IsPair);
+        ItemDrop.ItemData c = Loaded.Pair(sword, axe);
         try
         {
             p.EquipItem(c);
@@ -48,9 +47,7 @@ public class VisualTests
         finally
         {
             p.UnequipItem(c);
-            c = p.GetInventory().GetAllItems().Find(PairCore.IsPair);
-            if (c != null) Assert.True(PairCore.Split(p, c, out msg), msg);
-            p.GetInventory().GetAllItems().RemoveAll(i => !before.Contains(i));
+            Loaded.Restore(before);
         }
     }
 
@@ -60,8 +57,7 @@ public class VisualTests
         Player p = Loaded.Player;
         var before = new System.Collections.Generic.List<ItemDrop.ItemData>(p.GetInventory().GetAllItems());
         ItemDrop.ItemData sword = Loaded.Give("SwordIron"), axe = Loaded.Give("AxeBronze");
-        Assert.True(DualPairs.Pair(p, sword, axe, out string msg), msg);
-        ItemDrop.ItemData c = p.GetInventory().GetAllItems().Find(PairCore.IsPair);
+        ItemDrop.ItemData c = Loaded.Pair(sword, axe);
         try
         {
             GameObject drop = Object.Instantiate(c.m_dropPrefab);
@@ -77,9 +73,7 @@ public class VisualTests
         }
         finally
         {
-            c = p.GetInventory().GetAllItems().Find(PairCore.IsPair);
-            if (c != null) Assert.True(PairCore.Split(p, c, out msg), msg);
-            p.GetInventory().GetAllItems().RemoveAll(i => !before.Contains(i));
+            Loaded.Restore(before);
         }
     }
 }
