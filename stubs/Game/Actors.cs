@@ -237,7 +237,7 @@ public class Attack
     // Host side: who a melee hit lands on.
     public static Character s_target;
     // Host side: the rock or tree a melee hit lands on when no character is targeted.
-    public static MonoBehaviour s_toolTarget;
+    public static IDestructible s_toolTarget;
 
     public Attack Clone() { return (Attack)MemberwiseClone(); }
     public ItemDrop.ItemData GetWeapon() { return m_weapon; }
@@ -281,11 +281,7 @@ public class Attack
         hit.m_damage = m_weapon.GetDamage();
         hit.m_damage.Modify(m_damageMultiplier);
         if (s_target != null) s_target.Damage(hit);
-        else if (s_toolTarget is TreeBase tree) tree.Damage(hit);
-        else if (s_toolTarget is TreeLog log) log.Damage(hit);
-        else if (s_toolTarget is MineRock rock) rock.Damage(hit);
-        else if (s_toolTarget is MineRock5 rock5) rock5.Damage(hit);
-        else if (s_toolTarget is Destructible d) d.Damage(hit);
+        else s_toolTarget.Damage(hit);
         if (m_weapon.m_shared.m_useDurability) m_weapon.m_durability -= m_weapon.m_shared.m_useDurabilityDrain;
     }
 }
@@ -498,9 +494,15 @@ internal static class ToolTarget
     }
 }
 
+// What a hit can land on besides a character.
+public interface IDestructible
+{
+    void Damage(HitData hit);
+}
+
 public enum DestructibleType { None = 0, Default = 1, Tree = 2, Character = 4, Everything = 7 }
 
-public class Destructible : MonoBehaviour
+public class Destructible : MonoBehaviour, IDestructible
 {
     public HitData.DamageModifiers m_damages;
     public int m_minToolTier;
@@ -510,7 +512,7 @@ public class Destructible : MonoBehaviour
     public void Damage(HitData hit) { m_health -= ToolTarget.Take(hit, m_damages, m_minToolTier); }
 }
 
-public class MineRock : MonoBehaviour
+public class MineRock : MonoBehaviour, IDestructible
 {
     public HitData.DamageModifiers m_damageModifiers;
     public int m_minToolTier;
@@ -520,7 +522,7 @@ public class MineRock : MonoBehaviour
     public void Damage(HitData hit) { m_health -= ToolTarget.Take(hit, m_damageModifiers, m_minToolTier); }
 }
 
-public class MineRock5 : MonoBehaviour
+public class MineRock5 : MonoBehaviour, IDestructible
 {
     public HitData.DamageModifiers m_damageModifiers;
     public int m_minToolTier;
@@ -530,7 +532,7 @@ public class MineRock5 : MonoBehaviour
     public void Damage(HitData hit) { m_health -= ToolTarget.Take(hit, m_damageModifiers, m_minToolTier); }
 }
 
-public class TreeBase : MonoBehaviour
+public class TreeBase : MonoBehaviour, IDestructible
 {
     public HitData.DamageModifiers m_damageModifiers;
     public int m_minToolTier;
@@ -540,7 +542,7 @@ public class TreeBase : MonoBehaviour
     public void Damage(HitData hit) { m_health -= ToolTarget.Take(hit, m_damageModifiers, m_minToolTier); }
 }
 
-public class TreeLog : MonoBehaviour
+public class TreeLog : MonoBehaviour, IDestructible
 {
     public HitData.DamageModifiers m_damages;
     public int m_minToolTier;
