@@ -149,8 +149,6 @@ public class Player : Humanoid
     public Skills GetSkills() { return m_skills; }
     public SEMan GetSEMan() { return m_seman; }
     public override float GetMaxStamina() { return 100f; }
-    public float GetEquipmentMovementModifier() { return m_equipmentModifierValues[0]; }
-    public bool IsWeaponLoaded() { return m_weaponLoaded != null; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnSpawned() { }

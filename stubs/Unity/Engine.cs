@@ -95,10 +95,9 @@ namespace UnityEngine
         public AnimatorControllerParameterType type { get; set; }
     }
 
-    // The animator plays no clips: the host sets the state it is in and the bones it maps.
+    // The animator plays no clips and its avatar maps no bones: the host sets the state it is in.
     public class Animator : Behaviour
     {
-        private readonly Dictionary<HumanBodyBones, Transform> _bones = new Dictionary<HumanBodyBones, Transform>();
         private AnimatorStateInfo _current, _next;
         private bool _inTransition;
         private AnimatorTransitionInfo _transition;
@@ -110,20 +109,14 @@ namespace UnityEngine
 
         public static int StringToHash(string name) { return name.GetHashCode(); }
 
-        public Transform GetBoneTransform(HumanBodyBones humanBoneId)
-        {
-            Transform t;
-            return _bones.TryGetValue(humanBoneId, out t) ? t : null;
-        }
+        public Transform GetBoneTransform(HumanBodyBones humanBoneId) { return null; }
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) { return _current; }
         public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) { return _next; }
         public AnimatorTransitionInfo GetAnimatorTransitionInfo(int layerIndex) { return _transition; }
         public bool IsInTransition(int layerIndex) { return _inTransition; }
 
-        // Host calls: map a bone, and put the animator in a state with a tag.
-        public void SetBone(HumanBodyBones bone, Transform t) { _bones[bone] = t; }
-
+        // Host call: puts the animator in a state with a tag.
         public void SetState(string state, string tag)
         {
             _current = new AnimatorStateInfo { fullPathHash = StringToHash(state), tagHash = StringToHash(tag) };
@@ -164,25 +157,16 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float unscaledTime { get { return time; } }
         public static float deltaTime { get; internal set; }
-        public static int frameCount { get; internal set; }
     }
 
     public static class Screen
     {
         public static int width { get; set; } = 1920;
-        public static int height { get; set; } = 1080;
     }
 
     public static class SystemInfo
     {
         public static Rendering.GraphicsDeviceType graphicsDeviceType { get { return Rendering.GraphicsDeviceType.Null; } }
-    }
-
-    public static class Debug
-    {
-        public static void Log(object message) { Console.WriteLine(message); }
-        public static void LogWarning(object message) { Console.WriteLine(message); }
-        public static void LogError(object message) { Console.Error.WriteLine(message); }
     }
 
     // Host side: one engine frame. Start runs once before a behaviour's first Update; then
@@ -193,7 +177,6 @@ namespace UnityEngine
         {
             Time.deltaTime = dt;
             Time.time += dt;
-            Time.frameCount++;
             List<MonoBehaviour> live = Lifecycle.All.FindAll(m => !Object.IsNull(m) && m._awake && m.isActiveAndEnabled);
             foreach (MonoBehaviour m in live)
                 if (!m._started && !Object.IsNull(m)) { m._started = true; Lifecycle.Call(m, "Start"); }
