@@ -104,27 +104,16 @@ namespace ValheimArmory.Duals
             => name != null && name.StartsWith(DualPairs.Prefix, StringComparison.Ordinal);
 
         /// <summary>
-        /// A carrier shares its shared data with the carrier prefab, so the registered shared data
-        /// answers at once; otherwise the drop prefab's name does, and an item without a drop
-        /// prefab counts when it holds both half records.
+        /// An item whose drop prefab is a pair prefab; an item without a drop prefab counts when
+        /// it holds both half records.
         /// </summary>
         internal static bool IsPair(ItemDrop.ItemData it)
         {
             if (it == null) return false;
-            if (it.m_shared != null && CarrierShared.Contains(it.m_shared)) return true;
-            var drop = it.m_dropPrefab;
-            if (drop != null)
-            {
-                int id = drop.GetInstanceID();
-                if (!PrefabIsPair.TryGetValue(id, out bool yes))
-                    PrefabIsPair[id] = yes = IsPairPrefab(Utils.GetPrefabName(drop));
-                return yes;
-            }
+            if (it.m_dropPrefab != null) return IsPairPrefab(Utils.GetPrefabName(it.m_dropPrefab));
             var cd = it.m_customData;
             return cd != null && cd.ContainsKey(KeyR) && cd.ContainsKey(KeyL);
         }
-        static readonly HashSet<ItemDrop.ItemData.SharedData> CarrierShared = new HashSet<ItemDrop.ItemData.SharedData>();
-        static readonly Dictionary<int, bool> PrefabIsPair = new Dictionary<int, bool>();
 
         /// <summary>A scythe: its own primary swing is the scything sweep.</summary>
         internal static bool IsScythe(ItemDrop.ItemData it)
@@ -696,8 +685,6 @@ namespace ValheimArmory.Duals
             drop.m_itemData = it;
             db.m_items.Add(go);
             Made[name] = go;
-            CarrierShared.Add(s);
-            PrefabIsPair.Remove(go.GetInstanceID());
             return true;
         }
 
