@@ -496,8 +496,8 @@ namespace ValheimArmory.Duals
         // ------------------------------------------------------------------ record format
         //
         // A half record is "v1|prefab|Q|Dur|WL|Var|data" where data is "key=value;..." of the
-        // half's custom data. Prefab, keys and values escape '%', '|', ';' and '=' as %25, %7C,
-        // %3B and %3D, so no field holds a raw separator. Numbers use the invariant culture.
+        // half's custom data. Prefab, keys and values are percent-escaped (Uri.EscapeDataString),
+        // so no field holds a raw separator. Numbers use the invariant culture.
 
         static string Encode(Half h)
         {
@@ -551,41 +551,9 @@ namespace ValheimArmory.Duals
             return d;
         }
 
-        static string Esc(string s)
-        {
-            if (string.IsNullOrEmpty(s) || s.IndexOfAny(Special) < 0) return s ?? "";
-            var sb = new StringBuilder(s.Length + 8);
-            foreach (char ch in s)
-            {
-                switch (ch)
-                {
-                    case '%': sb.Append("%25"); break;
-                    case '|': sb.Append("%7C"); break;
-                    case ';': sb.Append("%3B"); break;
-                    case '=': sb.Append("%3D"); break;
-                    default: sb.Append(ch); break;
-                }
-            }
-            return sb.ToString();
-        }
-        static readonly char[] Special = { '%', '|', ';', '=' };
+        static string Esc(string s) => Uri.EscapeDataString(s ?? "");
 
-        static string Unesc(string s)
-        {
-            if (string.IsNullOrEmpty(s) || s.IndexOf('%') < 0) return s ?? "";
-            var sb = new StringBuilder(s.Length);
-            for (int i = 0; i < s.Length; i++)
-            {
-                if (s[i] == '%' && i + 2 < s.Length
-                    && int.TryParse(s.Substring(i + 1, 2), NumberStyles.HexNumber, IC, out int code))
-                {
-                    sb.Append((char)code);
-                    i += 2;
-                }
-                else sb.Append(s[i]);
-            }
-            return sb.ToString();
-        }
+        static string Unesc(string s) => Uri.UnescapeDataString(s ?? "");
 
         // ------------------------------------------------------------------ registration
 
