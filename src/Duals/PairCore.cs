@@ -564,7 +564,6 @@ namespace ValheimArmory.Duals
 
         /// <summary>Carrier prefabs made for the current ObjectDB, by name.</summary>
         static readonly Dictionary<string, GameObject> Made = new Dictionary<string, GameObject>();
-        internal static int Registered;
 
         /// <summary>
         /// Clones one plain weapon per carrier name under an inactive holder and adds the clones to
@@ -596,7 +595,6 @@ namespace ValheimArmory.Duals
             }
             if (added == 0) return;
             RefreshHashes(db);
-            Registered += added;
             CombatPlugin.Log?.LogInfo("[pairs] registered " + added + " pair item(s).");
         }
 
@@ -628,8 +626,8 @@ namespace ValheimArmory.Duals
             var drop = go.GetComponent<ItemDrop>();
             var it = drop.m_itemData.Clone();
             var s = Copy(it.m_shared);
-            if (s.m_attack != null) s.m_attack = Copy(s.m_attack);
-            if (s.m_secondaryAttack != null) s.m_secondaryAttack = Copy(s.m_secondaryAttack);
+            if (s.m_attack != null) s.m_attack = s.m_attack.Clone();
+            if (s.m_secondaryAttack != null) s.m_secondaryAttack = s.m_secondaryAttack.Clone();
             s.m_name = "Paired weapons";
             s.m_skillType = skill;
             s.m_maxStackSize = 1;
