@@ -263,9 +263,6 @@ public class Inventory
         m_height = h;
     }
 
-    public string GetName() => m_name;
-    public int GetWidth() => m_width;
-    public int GetHeight() => m_height;
 
     public ItemDrop.ItemData GetItemAt(int x, int y)
     {
@@ -295,7 +292,6 @@ public class Inventory
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public int NrOfItems() => m_inventory.Count;
-    public bool HaveEmptySlot() => m_inventory.Count < m_width * m_height;
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
 }
 

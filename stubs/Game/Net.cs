@@ -22,8 +22,6 @@ public struct ZDOID
         UserID = userID;
         ID = id;
     }
-
-    public bool IsNone() => UserID == 0L && ID == 0u;
 }
 
 public class ZDO
@@ -35,7 +33,6 @@ public class ZDO
     private readonly Dictionary<int, object> m_values = new Dictionary<int, object>();
 
     public long GetOwner() => m_owner;
-    public void SetOwner(long uid) { m_owner = uid; }
     public bool IsOwner() => m_owner == ZNet.GetUID();
 
     public void Set(int hash, string value) { m_values[hash] = value; }

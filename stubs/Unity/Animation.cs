@@ -102,7 +102,6 @@ namespace UnityEngine.Playables
         }
 
         public bool IsValid() { return _data != null && !_data.Destroyed; }
-        public bool IsPlaying() { return IsValid() && _data.Playing; }
         public void Play() { _data.Playing = true; }
         public void Stop() { _data.Playing = false; }
         public void Destroy() { _data.Destroyed = true; _data.Playing = false; }

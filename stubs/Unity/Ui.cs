@@ -10,8 +10,6 @@ namespace UnityEngine.Events
         private readonly List<UnityAction> _calls = new List<UnityAction>();
 
         public void AddListener(UnityAction call) { _calls.Add(call); }
-        public void RemoveListener(UnityAction call) { _calls.Remove(call); }
-        public void RemoveAllListeners() { _calls.Clear(); }
 
         public void Invoke()
         {
@@ -31,8 +29,6 @@ namespace UnityEngine.EventSystems
         public static EventSystem current { get; set; }
 
         public GameObject currentSelectedGameObject { get; private set; }
-
-        public void SetSelectedGameObject(GameObject selected) { currentSelectedGameObject = selected; }
     }
 
     public class PointerEventData
@@ -116,7 +112,6 @@ namespace UnityEngine.UI
         public virtual float preferredWidth { get; set; } = -1f;
         public virtual float preferredHeight { get; set; } = -1f;
         public virtual float flexibleWidth { get; set; } = -1f;
-        public virtual float flexibleHeight { get; set; } = -1f;
     }
 
     public abstract class LayoutGroup : UIBehaviour
