@@ -83,6 +83,7 @@ public static class Host
         // The inventory window on the HUD canvas.
         GameObject canvas = new GameObject("GUI", typeof(RectTransform));
         canvas.AddComponent<Canvas>();
+        ((RectTransform)canvas.transform).sizeDelta = new Vector2(1920f, 1080f);
         GameObject guiGo = new GameObject("Inventory_screen", typeof(RectTransform));
         guiGo.transform.SetParent(canvas.transform, false);
         guiGo.AddComponent<InventoryGui>();

@@ -108,12 +108,16 @@ namespace ValheimArmory
 
         /// <summary>
         /// Registers the Show toggle in section EquipSlots under key PairComboPanel, with a default
-        /// of true.
+        /// of true, and the panel's drag offset (WinPos.PairCombo) under key PairComboOffset, with a
+        /// default of zero.
         /// </summary>
         internal static void Bind(BepInEx.Configuration.ConfigFile cfg)
         {
             Show = VgConfig.Bind(cfg, "EquipSlots", "PairComboPanel", true,
                 "0.21.0: the Pairs + Combos block directly under the equipment panel (Make pair / Separate pair, moveset, combo editor).",
+                "com.example.valheimarmory.cfg");
+            WinPos.PairCombo = VgConfig.Bind(cfg, "EquipSlots", "PairComboOffset", Vector2.zero,
+                "Drag offset of the Pairs + Combos block; a right click on its top bar puts it back.",
                 "com.example.valheimarmory.cfg");
         }
 

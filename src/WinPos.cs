@@ -74,20 +74,16 @@ namespace ValheimArmory
             public Action Reset;
 
             private Vector2 _startOffset, _startPointer;
-            private bool _dragging;
 
             public void OnBeginDrag(PointerEventData e)
             {
-                // The callers' get may throw while no setting holds the position; then the bar
-                // does nothing.
-                _dragging = TryGet(out _startOffset);
+                _startOffset = Get();
                 _startPointer = e.position;
             }
 
             public void OnDrag(PointerEventData e)
             {
-                Vector2 before;
-                if (!_dragging || !TryGet(out before)) return;
+                Vector2 before = Get();
                 // Screen pixels to the units of the panel's parent.
                 float s = Panel.parent != null && Panel.parent.lossyScale.x != 0f ? Panel.parent.lossyScale.x : 1f;
                 Vector2 moved = e.position - _startPointer;
@@ -99,17 +95,11 @@ namespace ValheimArmory
 
             public void OnPointerClick(PointerEventData e)
             {
-                Vector2 before, after;
-                if (e.button != PointerEventData.InputButton.Right || !TryGet(out before)) return;
+                if (e.button != PointerEventData.InputButton.Right) return;
+                Vector2 before = Get();
                 Reset();
-                if (TryGet(out after)) Panel.anchoredPosition = Panel.anchoredPosition + (after - before);
+                Panel.anchoredPosition = Panel.anchoredPosition + (Get() - before);
                 Clamp(Panel);
-            }
-
-            private bool TryGet(out Vector2 v)
-            {
-                try { v = Get(); return true; }
-                catch (NullReferenceException) { v = Vector2.zero; return false; }
             }
         }
     }

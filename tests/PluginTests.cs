@@ -1,6 +1,7 @@
 using System.Linq;
 using HarmonyLib;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using ValheimArmory;
 using ValheimArmory.Combat;
 
@@ -23,11 +24,30 @@ public class PluginTests
         Assert.True(Patched(typeof(TreeBase), "Damage"));
         Assert.True(VgHooks.SlamNowHook(p));
 
-        WinPos.PairCombo = Host.Plugin.Config.Bind("Test", "PairCombo", Vector2.zero, "");
+        // The strip's drag bar moves the panel and stores the offset; the panel keeps it when the
+        // inventory opens again; a right click and the resets put it back.
+        Host.Run(0.4f);
+        RectTransform strip = (RectTransform)Loaded.Strip();
+        Vector2 home = strip.anchoredPosition;
+        GameObject bar = strip.Find("VGA_DragBar").gameObject;
+        var e = new PointerEventData(null) { position = new Vector2(100f, 100f) };
+        bar.GetComponent<IBeginDragHandler>().OnBeginDrag(e);
+        e.position = new Vector2(160f, 70f);
+        bar.GetComponent<IDragHandler>().OnDrag(e);
+        Assert.Equal(new Vector2(60f, -30f), WinPos.PairCombo.Value);
+        Assert.Equal(home + new Vector2(60f, -30f), strip.anchoredPosition);
+        InventoryGui.instance.Hide();
+        Host.Run(0.4f);
+        InventoryGui.instance.Show();
+        Host.Run(0.4f);
+        Assert.Equal(home + new Vector2(60f, -30f), strip.anchoredPosition);
+        e.button = PointerEventData.InputButton.Right;
+        bar.GetComponent<IPointerClickHandler>().OnPointerClick(e);
+        Assert.Equal(Vector2.zero, WinPos.PairCombo.Value);
+        Assert.Equal(home, strip.anchoredPosition);
         WinPos.PairCombo.Value = new Vector2(3f, 4f);
         foreach (System.Action reset in WinPos.Resets) reset();
         Assert.Equal(Vector2.zero, WinPos.PairCombo.Value);
-        WinPos.PairCombo = null;
 
         Host.Stop();
         Assert.False(Patched(typeof(Humanoid), "StartAttack"));
