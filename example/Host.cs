@@ -12,17 +12,17 @@ public static class Host
     public static CombatPlugin Plugin;
     public static Player Player;
 
-    // Prefab name, type, skill, slash damage, chop damage, pickaxe damage, tool tier, attack animation, secondary attack animation.
+    // Prefab name, type, skill, weight, slash damage, chop damage, pickaxe damage, tool tier, attack animation, secondary attack animation.
     private static readonly object[][] Weapons =
     {
-        new object[] { "SwordIron", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords, 55f, 0f, 0f, 2, "swing_longsword", "sword_secondary" },
-        new object[] { "AxeBronze", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Axes, 30f, 40f, 0f, 1, "swing_axe", "axe_secondary" },
-        new object[] { "KnifeFlint", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Knives, 15f, 0f, 0f, 0, "knife_stab", "knife_secondary" },
-        new object[] { "KnifeCopper", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Knives, 25f, 0f, 0f, 1, "knife_stab", "knife_secondary" },
-        new object[] { "MaceBronze", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Clubs, 35f, 0f, 0f, 1, "swing_longsword", "mace_secondary" },
-        new object[] { "CrossbowArbalest", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Crossbows, 0f, 0f, 0f, 0, "crossbow_fire", "" },
-        new object[] { "VA_Skyblad", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords, 70f, 0f, 0f, 3, "swing_longsword", "sword_secondary" },
-        new object[] { "VA_Skyblad", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords, 70f, 0f, 0f, 3, "swing_longsword", "sword_secondary" },
+        new object[] { "SwordIron", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords, 1.5f, 55f, 0f, 0f, 2, "swing_longsword", "sword_secondary" },
+        new object[] { "AxeBronze", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Axes, 2f, 30f, 40f, 0f, 1, "swing_axe", "axe_secondary" },
+        new object[] { "KnifeFlint", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Knives, 0.3f, 15f, 0f, 0f, 0, "knife_stab", "knife_secondary" },
+        new object[] { "KnifeCopper", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Knives, 0.3f, 25f, 0f, 0f, 1, "knife_stab", "knife_secondary" },
+        new object[] { "MaceBronze", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Clubs, 2.5f, 35f, 0f, 0f, 1, "swing_longsword", "mace_secondary" },
+        new object[] { "CrossbowArbalest", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Crossbows, 3f, 0f, 0f, 0f, 0, "crossbow_fire", "" },
+        new object[] { "VA_Skyblad", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords, 1.5f, 70f, 0f, 0f, 3, "swing_longsword", "sword_secondary" },
+        new object[] { "VA_Skyblad", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords, 1.5f, 70f, 0f, 0f, 3, "swing_longsword", "sword_secondary" },
     };
 
     public static void Start()
@@ -63,14 +63,15 @@ public static class Host
             s.m_name = "$item_" + ((string)w[0]).ToLowerInvariant();
             s.m_itemType = (ItemDrop.ItemData.ItemType)w[1];
             s.m_skillType = (Skills.SkillType)w[2];
-            s.m_damages.m_slash = (float)w[3];
-            s.m_damages.m_chop = (float)w[4];
-            s.m_damages.m_pickaxe = (float)w[5];
-            s.m_toolTier = (int)w[6];
+            s.m_weight = (float)w[3];
+            s.m_damages.m_slash = (float)w[4];
+            s.m_damages.m_chop = (float)w[5];
+            s.m_damages.m_pickaxe = (float)w[6];
+            s.m_toolTier = (int)w[7];
             s.m_useDurability = true;
-            s.m_attack.m_attackAnimation = (string)w[7];
+            s.m_attack.m_attackAnimation = (string)w[8];
             s.m_attack.m_attackChainLevels = 3;
-            s.m_secondaryAttack.m_attackAnimation = (string)w[8];
+            s.m_secondaryAttack.m_attackAnimation = (string)w[9];
             if (s.m_itemType == ItemDrop.ItemData.ItemType.Bow)
             {
                 s.m_attack.m_attackType = Attack.AttackType.Projectile;

@@ -430,11 +430,11 @@ namespace ValheimArmory
                 return false;
             }
             // DualPairs.Pair does the pairing and reports the result in line. On success, the
-            // message names the style of PairTarget at that moment, or TwinAxes when there is no
-            // target.
+            // message names the style of the carrier just made, which sits in the bag where the
+            // right weapon was.
             bool ok = DualPairs.Pair(p, _r, _l, out string line);
-            Say(ok ? "Paired: " + line + " - " + DualPairs.StyleName(PairTarget() != null
-                ? PairCore.StyleOf(PairTarget()) : PairStyle.TwinAxes) : line, ok);
+            Say(ok ? "Paired: " + line + " - " + DualPairs.StyleName(PairCore.StyleOf(
+                p.GetInventory().GetItemAt(_r.m_gridPos.x, _r.m_gridPos.y))) : line, ok);
             // A successful pair empties both cells and the pick, so the builder starts fresh.
             if (ok) { _l = null; _r = null; _pairPick = null; }
             Changed();

@@ -11,6 +11,12 @@ public class PairTests
         Loaded.Press(Loaded.Button(cell));
     }
 
+    // The panel's message line starts and ends so.
+    private static void Said(string start, string end)
+    {
+        Assert.Contains(Loaded.Strip().GetComponentsInChildren<TextMeshProUGUI>(false), t => t.text.StartsWith(start) && t.text.EndsWith(end));
+    }
+
     [Fact]
     public void PanelPairsSwapsRestylesAndSplitsBackTheSameWeapons()
     {
@@ -24,6 +30,18 @@ public class PairTests
         DropOn(axe, "VGA_Cell_Lefthand");
         Loaded.Press(Loaded.Button("VGA_Btn_MakePair"));
         Assert.Equal(count - 1, p.GetInventory().GetAllItems().Count);
+        Said("Paired: ", " - " + DualPairs.StyleName(PairCore.StyleOf(Loaded.Carrier())));
+        // With this pair equipped, a knife pair is named by its own moveset.
+        ItemDrop.ItemData pair = Loaded.Carrier();
+        p.EquipItem(pair);
+        DropOn(Loaded.Give("KnifeCopper"), "VGA_Cell_Righthand");
+        DropOn(Loaded.Give("KnifeFlint"), "VGA_Cell_Lefthand");
+        Loaded.Press(Loaded.Button("VGA_Btn_MakePair"));
+        Said("Paired: ", " - twin knives");
+        Assert.True(PairCore.Split(p, p.GetInventory().GetAllItems().Find(i => PairCore.IsPair(i) && i != pair), out string msg), msg);
+        p.GetInventory().RemoveItem(Loaded.Bag("KnifeCopper")[^1]);
+        p.GetInventory().RemoveItem(Loaded.Bag("KnifeFlint")[^1]);
+        p.UnequipItem(pair, false);
         PairInfo pi = PairCore.Get(Loaded.Carrier());
         Assert.Equal("SwordIron", pi.R.Prefab);
         Assert.Equal("AxeBronze", pi.L.Prefab);
