@@ -1,5 +1,5 @@
 // Host example: does BepInEx's part (loads RenvitroCore, then the add-on) and the game's part
-// (item database, a local player with weapons in the bag, the inventory window, the frame loop).
+// (item database, a local player with weapons in the bag, the inventory window, the message HUD, the frame loop).
 using System;
 using BepInEx;
 using BepInEx.Bootstrap;
@@ -81,13 +81,16 @@ public static class Host
         }
         dbGo.SetActive(true);
 
-        // The inventory window on the HUD canvas.
+        // The inventory window and the message HUD on the HUD canvas.
         GameObject canvas = new GameObject("GUI", typeof(RectTransform));
         canvas.AddComponent<Canvas>();
         ((RectTransform)canvas.transform).sizeDelta = new Vector2(1920f, 1080f);
         GameObject guiGo = new GameObject("Inventory_screen", typeof(RectTransform));
         guiGo.transform.SetParent(canvas.transform, false);
         guiGo.AddComponent<InventoryGui>();
+        GameObject hudGo = new GameObject("MessageHud", typeof(RectTransform));
+        hudGo.transform.SetParent(canvas.transform, false);
+        hudGo.AddComponent<MessageHud>();
 
         // The local player, spawned as the game spawns it.
         GameObject playerGo = new GameObject("Player");

@@ -39,6 +39,7 @@ public class UnlockTests
             p.EquipItem(sword);
             Assert.True(p.StartAttack(null, false));
             Assert.Contains("T_SWORD", p.m_customData[AttackUnlocks.KUsed]);
+            Assert.Equal("Swords 0: Sword/mace swing 1 learned - set it in the Combo tab", MessageHud.instance.m_lastMessage);
 
             p.GetSkills().SetLevel(Skills.SkillType.Swords, 25f);
             Assert.Equal(4, AttackUnlocks.PrimaryCap(p, sword));
