@@ -1,10 +1,11 @@
 // Host example: does BepInEx's part (loads RenvitroCore, then the add-on) and the game's part
-// (item database, a local player with weapons in the bag, the inventory window, the message HUD, the frame loop).
+// (item database, a local player with weapons in the bag, the inventory window, the message HUD, the event system, the frame loop).
 using System;
 using BepInEx;
 using BepInEx.Bootstrap;
 using RenvitroCore;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using ValheimArmory;
 
 public static class Host
@@ -81,7 +82,7 @@ public static class Host
         }
         dbGo.SetActive(true);
 
-        // The inventory window and the message HUD on the HUD canvas.
+        // The inventory window and the message HUD on the HUD canvas, and the UI's event system.
         GameObject canvas = new GameObject("GUI", typeof(RectTransform));
         canvas.AddComponent<Canvas>();
         ((RectTransform)canvas.transform).sizeDelta = new Vector2(1920f, 1080f);
@@ -91,6 +92,7 @@ public static class Host
         GameObject hudGo = new GameObject("MessageHud", typeof(RectTransform));
         hudGo.transform.SetParent(canvas.transform, false);
         hudGo.AddComponent<MessageHud>();
+        new GameObject("EventSystem").AddComponent<EventSystem>();
 
         // The local player, spawned as the game spawns it.
         GameObject playerGo = new GameObject("Player");

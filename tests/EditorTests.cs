@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using ValheimArmory;
 using ValheimArmory.Combat;
@@ -85,6 +86,25 @@ public class EditorTests
             Assert.Null(ComboCatalog.Read(sword, false));
             Assert.False(sword.m_customData.ContainsKey(ComboCatalog.KeyP));
             Assert.Contains("Back to the weapon's own chain.", Texts());
+
+            // The D-pad steps the selected link as the wheel does; with no link selected a press
+            // changes nothing.
+            string first = Caption("LinkP1");
+            ZInput.Press("JoyDPadRight");
+            Host.Run(0.2f);
+            Assert.Equal(first, Caption("LinkP1"));
+            EventSystem.current.SetSelectedGameObject(Btn("LinkP1").gameObject);
+            ZInput.Press("JoyDPadRight");
+            Host.Run(0.2f);
+            string next = Caption("LinkP1");
+            Assert.NotEqual(first, next);
+            EventSystem.current.SetSelectedGameObject(Btn("LinkP1").gameObject);
+            ZInput.Press("JoyDPadLeft");
+            Host.Run(0.2f);
+            Assert.Equal(first, Caption("LinkP1"));
+            Btn("LinkP1").GetComponent<IScrollHandler>().OnScroll(new PointerEventData(null) { scrollDelta = new Vector2(0f, -1f) });
+            Host.Run(0.2f);
+            Assert.Equal(next, Caption("LinkP1"));
         }
         finally
         {

@@ -40,7 +40,12 @@ public class MessageHud : MonoBehaviour
 
 public static class ZInput
 {
-    public static bool GetButtonDown(string name) => false;
+    private static readonly Dictionary<string, int> Pressed = new Dictionary<string, int>();
+
+    // Host call: the button goes down in the next frame the host steps, and only in that frame.
+    public static void Press(string name) { Pressed[name] = Time.frameCount + 1; }
+
+    public static bool GetButtonDown(string name) => Pressed.TryGetValue(name, out int frame) && frame == Time.frameCount;
 }
 
 public static class Utils

@@ -157,6 +157,7 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float unscaledTime { get { return time; } }
         public static float deltaTime { get; internal set; }
+        public static int frameCount { get; internal set; }
     }
 
     public static class Screen
@@ -177,6 +178,7 @@ namespace UnityEngine
         {
             Time.deltaTime = dt;
             Time.time += dt;
+            Time.frameCount++;
             List<MonoBehaviour> live = Lifecycle.All.FindAll(m => !Object.IsNull(m) && m._awake && m.isActiveAndEnabled);
             foreach (MonoBehaviour m in live)
                 if (!m._started && !Object.IsNull(m)) { m._started = true; Lifecycle.Call(m, "Start"); }
