@@ -1,5 +1,6 @@
 using HarmonyLib;
 using TMPro;
+using UnityEngine;
 using ValheimArmory.Duals;
 
 public class PairTests
@@ -82,5 +83,40 @@ public class PairTests
         Assert.False(DualPairs.Pair(p, sword, sword, out string msg));
         Assert.False(string.IsNullOrEmpty(msg));
         Assert.Equal(count, p.GetInventory().GetAllItems().Count);
+
+        // With ToolPairs on, two hoes keep the hoe's carrier and build menu through Swap hands
+        // and a moveset change, and split back into two hoes.
+        if (ObjectDB.instance.GetItemPrefab("Hoe") == null)
+        {
+            GameObject hoe = new GameObject("Hoe");
+            hoe.SetActive(false);
+            ItemDrop.ItemData.SharedData s = hoe.AddComponent<ItemDrop>().m_itemData.m_shared;
+            s.m_name = "$item_hoe";
+            s.m_itemType = ItemDrop.ItemData.ItemType.Tool;
+            s.m_skillType = Skills.SkillType.Farming;
+            s.m_buildPieces = new GameObject("_HoePieces").AddComponent<PieceTable>();
+            ObjectDB.instance.m_items.Add(hoe);
+            ObjectDB.instance.UpdateRegisters();
+            PairCore.RegisterCarriers(ObjectDB.instance);
+        }
+        var before = new System.Collections.Generic.List<ItemDrop.ItemData>(p.GetInventory().GetAllItems());
+        DualPairs.ToolPairs.Value = true;
+        try
+        {
+            ItemDrop.ItemData c = Loaded.Pair(Loaded.Give("Hoe"), Loaded.Give("Hoe"));
+            Assert.Equal("VA_Pair_Tool_Hoe", c.m_dropPrefab.name);
+            Assert.True(DualPairs.SwapHands(p, c, out msg), msg);
+            Assert.True(DualPairs.SetStyle(p, Loaded.Carrier(), PairStyle.Knives, out msg), msg);
+            c = Loaded.Carrier();
+            Assert.Equal("VA_Pair_Tool_Hoe", c.m_dropPrefab.name);
+            Assert.Equal("_HoePieces", c.m_shared.m_buildPieces.name);
+            Assert.True(PairCore.Split(p, c, out msg), msg);
+            Assert.Equal(2, Loaded.Bag("Hoe").Length);
+        }
+        finally
+        {
+            DualPairs.ToolPairs.Value = false;
+            Loaded.Restore(before);
+        }
     }
 }

@@ -186,12 +186,14 @@ namespace ValheimArmory.Duals
         /// The carrier prefab for a moveset and a right weapon: "VA_Pair_Tool_Hoe" for a field
         /// tool (it keeps that tool's build menu), else "VA_Pair_{Axes|Knives|Swings}_{skill}" after
         /// the right weapon's skill, e.g. "VA_Pair_Knives_Swords". A null right weapon, or a skill
-        /// without a carrier, takes the first of SkillNames.
+        /// without a carrier, takes the first of SkillNames. The right weapon is a bag item or an
+        /// item database prefab's own item data, which names no drop prefab.
         /// </summary>
         internal static string CarrierFor(PairStyle style, ItemDrop.ItemData right)
         {
-            if (right != null && right.m_dropPrefab != null && IsFieldTool(right))
-                return DualPairs.Prefix + KindTool + "_" + Utils.GetPrefabName(right.m_dropPrefab);
+            var prefab = right?.m_dropPrefab ?? ObjectDB.instance?.m_items.Find(go => go.GetComponent<ItemDrop>()?.m_itemData == right);
+            if (prefab != null && IsFieldTool(right))
+                return DualPairs.Prefix + KindTool + "_" + Utils.GetPrefabName(prefab);
             string skill = right?.m_shared != null ? right.m_shared.m_skillType.ToString() : null;
             if (skill == null || Array.IndexOf(SkillNames, skill) < 0) skill = SkillNames[0];
             return DualPairs.Prefix + Kind(style) + "_" + skill;
