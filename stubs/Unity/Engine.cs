@@ -95,9 +95,10 @@ namespace UnityEngine
         public AnimatorControllerParameterType type { get; set; }
     }
 
-    // The animator plays no clips and its avatar maps no bones: the host sets the state it is in.
+    // The animator plays no clips: the host sets the state it is in and the bones it maps.
     public class Animator : Behaviour
     {
+        private readonly Dictionary<HumanBodyBones, Transform> _bones = new Dictionary<HumanBodyBones, Transform>();
         private AnimatorStateInfo _current, _next;
         private bool _inTransition;
         private AnimatorTransitionInfo _transition;
@@ -109,14 +110,20 @@ namespace UnityEngine
 
         public static int StringToHash(string name) { return name.GetHashCode(); }
 
-        public Transform GetBoneTransform(HumanBodyBones humanBoneId) { return null; }
+        public Transform GetBoneTransform(HumanBodyBones humanBoneId)
+        {
+            Transform t;
+            return _bones.TryGetValue(humanBoneId, out t) ? t : null;
+        }
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) { return _current; }
         public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) { return _next; }
         public AnimatorTransitionInfo GetAnimatorTransitionInfo(int layerIndex) { return _transition; }
         public bool IsInTransition(int layerIndex) { return _inTransition; }
 
-        // Host call: puts the animator in a state with a tag.
+        // Host calls: map a bone, and put the animator in a state with a tag.
+        public void SetBone(HumanBodyBones bone, Transform t) { _bones[bone] = t; }
+
         public void SetState(string state, string tag)
         {
             _current = new AnimatorStateInfo { fullPathHash = StringToHash(state), tagHash = StringToHash(tag) };
