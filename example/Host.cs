@@ -20,6 +20,7 @@ public static class Host
         new object[] { "KnifeFlint", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Knives, 15f, 0f, 0f, 0, "knife_stab", "knife_secondary" },
         new object[] { "KnifeCopper", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Knives, 25f, 0f, 0f, 1, "knife_stab", "knife_secondary" },
         new object[] { "MaceBronze", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Clubs, 35f, 0f, 0f, 1, "swing_longsword", "mace_secondary" },
+        new object[] { "THSwordKrom", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Swords, 90f, 0f, 0f, 3, "greatsword", "greatsword_secondary" },
         new object[] { "CrossbowArbalest", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Crossbows, 0f, 0f, 0f, 0, "crossbow_fire", "" },
         new object[] { "VA_Skyblad", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords, 70f, 0f, 0f, 3, "swing_longsword", "sword_secondary" },
         new object[] { "VA_Skyblad", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords, 70f, 0f, 0f, 3, "swing_longsword", "sword_secondary" },
@@ -98,11 +99,32 @@ public static class Host
         Animator anim = visual.AddComponent<Animator>();
         anim.avatar = new Avatar();
         visual.AddComponent<CharacterAnimEvent>();
+        // The game's arm skeleton, plainest: a chest, then per side (the bone enum's order, left
+        // first) shoulder, upper arm, lower arm and hand, the left mirroring the right across the body.
+        Transform[] bones = new Transform[9];
+        Transform chest = bones[8] = new GameObject("Chest").transform;
+        chest.SetParent(visual.transform, false);
+        chest.localPosition = new Vector3(0f, 1.4f, 0f);
+        anim.SetBone(HumanBodyBones.Chest, chest);
+        for (int k = 0; k < 8; k++)
+        {
+            float side = k % 2 == 1 ? 1f : -1f;
+            bones[k] = new GameObject((HumanBodyBones.LeftShoulder + k).ToString()).transform;
+            bones[k].SetParent(k < 2 ? chest : bones[k - 2], false);
+            bones[k].localPosition = new Vector3(side * 0.2f, 0f, 0f);
+            bones[k].localRotation = Quaternion.Euler(0f, 0f, k / 2 == 1 ? side * -40f : 0f); // upper arms hang a little
+            anim.SetBone(HumanBodyBones.LeftShoulder + k, bones[k]);
+        }
         VisEquipment vis = playerGo.GetComponent<VisEquipment>();
         vis.m_rightHand = new GameObject("RightHand_Attach").transform;
-        vis.m_rightHand.SetParent(visual.transform, false);
+        vis.m_rightHand.SetParent(anim.GetBoneTransform(HumanBodyBones.RightHand), false);
         vis.m_leftHand = new GameObject("LeftHand_Attach").transform;
-        vis.m_leftHand.SetParent(visual.transform, false);
+        vis.m_leftHand.SetParent(anim.GetBoneTransform(HumanBodyBones.LeftHand), false);
+        // The body skin over those bones, bound at their rest poses.
+        vis.m_bodyModel = new GameObject("body").AddComponent<SkinnedMeshRenderer>();
+        vis.m_bodyModel.transform.SetParent(visual.transform, false);
+        vis.m_bodyModel.bones = bones;
+        vis.m_bodyModel.sharedMesh = new Mesh { bindposes = Array.ConvertAll(bones, b => b.worldToLocalMatrix) };
         vis.m_backMelee = new GameObject("BackOneHanded_Attach").transform;
         vis.m_backMelee.SetParent(visual.transform, false);
         vis.m_backTool = new GameObject("BackTool_Attach").transform;
