@@ -93,4 +93,80 @@ public class MirrorRigTests
         anim.SetState("idle", "");
         Host.Run(0.1f);
     }
+
+    [Fact]
+    public void SyncedLinkMirrorsTheRightArmAndAOneHandTwoHandLinkHoldsTheFreeArm()
+    {
+        Player p = Loaded.Player;
+        MirrorRig rig = p.GetComponent<MirrorRig>();
+        Animator anim = p.GetComponentInChildren<Animator>();
+        VisEquipment vis = p.GetComponent<VisEquipment>();
+        var before = p.GetInventory().GetAllItems().ToList();
+        Transform[] bones = vis.m_bodyModel.bones;
+        Quaternion[] rest = bones.Select(b => b.localRotation).ToArray();
+        Transform rUpper = anim.GetBoneTransform(HumanBodyBones.RightUpperArm), lUpper = anim.GetBoneTransform(HumanBodyBones.LeftUpperArm);
+        Transform rHand = anim.GetBoneTransform(HumanBodyBones.RightHand), lHand = anim.GetBoneTransform(HumanBodyBones.LeftHand);
+        Quaternion lRest = lUpper.localRotation, grip = Quaternion.Euler(0f, 0f, -60f);
+        float stamina = p.m_stamina;
+        DualPairs.SyncedSwing.Value = true;
+        AttackUnlocks.Enabled.Value = false;
+        // Ends the swing, takes the weapon off and puts the bag and the arms back.
+        void Done(ItemDrop.ItemData w)
+        {
+            anim.SetState("idle", "");
+            Host.Run(1f);
+            p.UnequipItem(w);
+            Loaded.Restore(before);
+            for (int i = 0; i < bones.Length; i++) bones[i].localRotation = rest[i];
+            p.m_stamina = stamina;
+        }
+        ItemDrop.ItemData pair = Loaded.Pair(Loaded.Give("SwordIron"), Loaded.Give("SwordIron")), sword = null;
+        try
+        {
+            // A synced pair link: the left copy carries the grip fit from the bind poses, and the
+            // left arm takes the mirror of the right arm's pose.
+            ComboCatalog.Write(pair, false, new[] { "SW1", null, null, null, null, null, null, null });
+            p.EquipItem(pair);
+            Host.Run(0.5f);
+            Assert.True(PairHandMirror.Computed > 0 && PairHandMirror.Failed == 0);
+            Assert.Equal(PairHandMirror.LeftFromRight(vis), vis.m_leftHand.Find("vga_half_SwordIron").localRotation);
+            int synced = rig.SyncFrames;
+            Assert.True(p.StartAttack(null, false));
+            anim.SetTransition("swing1", "attack", 0.5f);
+            rUpper.localRotation = Quaternion.Euler(20f, 30f, -70f);
+            rHand.localRotation = Quaternion.Euler(10f, 50f, 0f);
+            Host.Run(0.2f);
+            Quaternion r = rHand.rotation;
+            Assert.True(rig.SyncFrames > synced);
+            Assert.True(Quaternion.Angle(new Quaternion(r.x, -r.y, -r.z, r.w), lHand.rotation) < 1f);
+            Done(pair);
+
+            // A one-hand sword on a two-hand link with the left hand empty: the clip's grip on the
+            // left arm is undone while the swing plays, and no longer after it.
+            sword = Loaded.Give("SwordIron");
+            ComboCatalog.Write(sword, false, new[] { "GS1" });
+            p.EquipItem(sword);
+            Host.Run(0.2f);
+            int held = MirrorRig.HoldFrames;
+            Assert.True(p.StartAttack(null, false));
+            anim.SetTransition("greatsword0", "attack", 0.5f);
+            Host.Run(0.1f);
+            lUpper.localRotation = grip;
+            Host.Run(0.1f);
+            Assert.True(MirrorRig.HoldFrames > held);
+            Assert.True(Quaternion.Angle(lRest, lUpper.localRotation) < 1f);
+            anim.SetState("idle", "");
+            Host.Run(0.1f);
+            lUpper.localRotation = grip;
+            Host.Run(0.1f);
+            Assert.Equal(0f, rig.HoldWeight);
+            Assert.True(Quaternion.Angle(grip, lUpper.localRotation) < 1f);
+        }
+        finally
+        {
+            Done(sword ?? pair);
+            DualPairs.SyncedSwing.Value = false;
+            AttackUnlocks.Enabled.Value = true;
+        }
+    }
 }
