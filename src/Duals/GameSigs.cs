@@ -1,12 +1,12 @@
+/*
+ * The game's static item tooltip, found by reflection because its parameter list differs between
+ * game versions: (item, quality, crafting, worldLevel, stackOverride, ...).
+ */
 using System.Linq;
 using System.Reflection;
 
 namespace ValheimArmory.Duals
 {
-    /// <summary>
-    /// The game's static item tooltip, found by reflection because its parameter list differs
-    /// between game versions: (item, quality, crafting, worldLevel, stackOverride, ...).
-    /// </summary>
     internal static class GameSigs
     {
         internal static readonly MethodInfo StaticTooltip = typeof(ItemDrop.ItemData)

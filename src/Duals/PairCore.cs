@@ -1,6 +1,6 @@
 /*
  * The pair core: how two weapons live inside one carrier item. Each half (prefab, quality,
- * durability, world level, variant, its own custom data and a few extra item fields) is written
+ * durability, world level, variant and its own custom data) is written
  * as one text record in the carrier's m_customData, next to the style, enchant-side and name keys
  * the callers use. Get reads both records back, rebuilds a live ItemData for each half from its
  * prefab in ObjectDB and caches the result per carrier until the records change (Sig). Split
@@ -154,7 +154,7 @@ namespace ValheimArmory.Duals
         {
             if (it == null) return PairStyle.TwinAxes;
             string s = G(it.m_customData, KeyStyle);
-            if (!string.IsNullOrEmpty(s) && Enum.TryParse(s.Trim(), true, out PairStyle st) && Enum.IsDefined(typeof(PairStyle), st))
+            if (!string.IsNullOrEmpty(s) && Enum.TryParse(s, out PairStyle st))
                 return st;
             return StyleOfPrefab(it.m_dropPrefab != null ? Utils.GetPrefabName(it.m_dropPrefab) : null);
         }
@@ -219,7 +219,7 @@ namespace ValheimArmory.Duals
 
         // ------------------------------------------------------------------ halves
 
-        /// <summary>A half taken from a weapon: prefab, quality, durability, world level, variant, a copy of its custom data and its extra fields.</summary>
+        /// <summary>A half taken from a weapon: prefab, quality, durability, world level, variant, and a copy of its custom data.</summary>
         internal static Half FromItem(ItemDrop.ItemData it)
         {
             if (it == null) return null;
@@ -241,7 +241,7 @@ namespace ValheimArmory.Duals
             cd[SideKey(side)] = Encode(h);
         }
 
-        static string SideKey(string side) => side != null && side.Trim().ToUpperInvariant().StartsWith("L", StringComparison.Ordinal) ? KeyL : KeyR;
+        static string SideKey(string side) => side == "L" ? KeyL : KeyR;
 
         /// <summary>
         /// Writes both halves onto a carrier, names it after them ("rpg_name"), records the moveset
