@@ -142,13 +142,12 @@ public class Player : Humanoid
         base.Awake();
         m_skills = GetComponent<Skills>() ?? gameObject.AddComponent<Skills>();
         m_skills.m_player = this;
-        m_seman = new SEMan(this);
+        m_seman = new SEMan();
         s_players.Add(this);
     }
 
     public Skills GetSkills() { return m_skills; }
     public SEMan GetSEMan() { return m_seman; }
-    public override float GetMaxStamina() { return 100f; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnSpawned() { }
@@ -286,7 +285,7 @@ public class Attack
 
 public class Skills : MonoBehaviour
 {
-    public enum SkillType { None, Swords, Knives, Clubs, Polearms, Spears, Blocking, Axes, Bows, Unarmed = 11, Pickaxes, WoodCutting, Crossbows = 14, ElementalMagic = 9, BloodMagic = 10, Farming = 105, Jump = 100, Sneak, Run, Swim, Ride = 110, All = 999 }
+    public enum SkillType { None, Swords, Knives, Clubs, Polearms, Spears, Axes = 7, Bows, Unarmed = 11, Pickaxes, WoodCutting, Crossbows = 14, ElementalMagic = 9, BloodMagic = 10, Farming = 105 }
 
     public class Skill
     {
@@ -460,9 +459,6 @@ public class SE_Stats : StatusEffect
 public class SEMan
 {
     private readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
-    private readonly Character m_character;
-
-    public SEMan(Character character) { m_character = character; }
 
     public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f)
     {
@@ -498,7 +494,7 @@ public interface IDestructible
     void Damage(HitData hit);
 }
 
-public enum DestructibleType { None = 0, Default = 1, Tree = 2, Character = 4, Everything = 7 }
+public enum DestructibleType { None = 0 }
 
 public class Destructible : MonoBehaviour, IDestructible
 {
@@ -552,6 +548,5 @@ public class TreeLog : MonoBehaviour, IDestructible
 
 public class Game : MonoBehaviour
 {
-    public static Game instance;
     public static float m_durabilityRate = 1f;
 }

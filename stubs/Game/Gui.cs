@@ -23,7 +23,6 @@ public class MessageHud : MonoBehaviour
 
     public static MessageHud instance;
 
-    public MessageType m_lastType;
     public string m_lastMessage;
 
     private void Awake()
@@ -33,7 +32,6 @@ public class MessageHud : MonoBehaviour
 
     public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool ignoreLimit = false, bool priority = false)
     {
-        m_lastType = type;
         m_lastMessage = text;
     }
 }
@@ -89,7 +87,7 @@ public static class Utils
         return null;
     }
 
-    // No screen here: nothing to clamp to.
+    // The stand-in draws nothing on a screen, so a panel is never off it: nothing to clamp.
     public static void ClampUIToScreen(RectTransform transform)
     {
     }

@@ -101,20 +101,11 @@ public class ItemDrop : MonoBehaviour
         public enum ItemType
         {
             None = 0,
-            Material = 1,
-            Consumable = 2,
             OneHandedWeapon = 3,
             Bow = 4,
-            Shield = 5,
-            Helmet = 6,
-            Chest = 7,
-            Ammo = 9,
-            Legs = 11,
             TwoHandedWeapon = 14,
             Torch = 15,
             Misc = 16,
-            Shoulder = 17,
-            Utility = 18,
             Tool = 19,
             Attach_Atgeir = 20,
             TwoHandedWeaponLeft = 22
@@ -195,16 +186,12 @@ public class ItemDrop : MonoBehaviour
             return m_shared.m_weight * (stackOverride >= 0 ? stackOverride : m_stack);
         }
 
-        public float GetBlockPower(float skillFactor) => GetBlockPower(m_quality, skillFactor);
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         public float GetBlockPower(int quality, float skillFactor)
         {
             float power = m_shared.m_blockPower + Mathf.Max(0, quality - 1) * m_shared.m_blockPowerPerLevel;
             return power + power * skillFactor * 0.5f;
         }
-
-        public float GetDeflectionForce() => GetDeflectionForce(m_quality);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public float GetDeflectionForce(int quality)
@@ -249,16 +236,12 @@ public class ItemDrop : MonoBehaviour
 
 public class Inventory
 {
-    private readonly string m_name;
-    private readonly Sprite m_bkg;
     private readonly int m_width;
     private readonly int m_height;
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
 
     public Inventory(string name, Sprite bkg, int w, int h)
     {
-        m_name = name;
-        m_bkg = bkg;
         m_width = w;
         m_height = h;
     }

@@ -16,27 +16,19 @@ namespace RenvitroCore
 
     public static class VgNet
     {
-        private sealed class Mod
-        {
-            public string Name;
-            public string Version;
-            public int Protocol;
-            public bool Required;
-        }
+        private static readonly HashSet<string> Mods = new HashSet<string>();
 
-        private static readonly Dictionary<string, Mod> Mods = new Dictionary<string, Mod>();
-
-        // Announces an add-on; registering the same GUID again replaces its record.
+        // Announces an add-on; registering the same GUID again changes nothing.
         public static void Register(string guid, string name, string version, int protocol, bool required)
         {
-            lock (Mods) Mods[guid] = new Mod { Name = name, Version = version, Protocol = protocol, Required = required };
+            lock (Mods) Mods.Add(guid);
         }
 
         // Only a registered add-on is allowed on this connection.
         public static bool Allowed(string guid)
         {
             if (guid == null) return false;
-            lock (Mods) return Mods.ContainsKey(guid);
+            lock (Mods) return Mods.Contains(guid);
         }
     }
 }

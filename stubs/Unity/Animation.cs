@@ -103,23 +103,8 @@ namespace UnityEngine.Playables
 
         public bool IsValid() { return _data != null && !_data.Destroyed; }
         public void Play() { _data.Playing = true; }
-        public void Stop() { _data.Playing = false; }
         public void Destroy() { _data.Destroyed = true; _data.Playing = false; }
         public void SetTimeUpdateMode(DirectorUpdateMode value) { _data.Mode = value; }
-
-        // Host helper: runs the job of every output's source playable on the given stream, root
-        // motion first, then the pose.
-        public void Evaluate(AnimationStream stream)
-        {
-            if (!IsValid()) return;
-            foreach (AnimationPlayableOutput o in _data.Outputs)
-            {
-                if (!o._data.Source.IsValid()) continue;
-                IAnimationJob job = o._data.Source._node.Job;
-                job.ProcessRootMotion(stream);
-                job.ProcessAnimation(stream);
-            }
-        }
     }
 }
 
@@ -312,7 +297,6 @@ namespace UnityEngine.Animations
 
         public bool IsValid() { return _node != null && _node.Graph.IsValid(); }
 
-        public T GetJobData<T>() where T : struct, IAnimationJob { return (T)_node.Job; }
         public void SetJobData<T>(T jobData) where T : struct, IAnimationJob { _node.Job = jobData; }
 
         public void SetProcessInputs(bool value) { _node.ProcessInputs = value; }
@@ -348,7 +332,6 @@ namespace UnityEngine.Experimental.Animations
 
     public enum AnimationStreamSource
     {
-        DefaultValues = 0,
         PreviousInputs = 1,
     }
 

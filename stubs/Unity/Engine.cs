@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Rendering
 {
-    public enum GraphicsDeviceType { Null = 4, Direct3D11 = 2, Vulkan = 21 }
+    public enum GraphicsDeviceType { Null = 4 }
 }
 
 namespace UnityEngine
@@ -17,13 +17,10 @@ namespace UnityEngine
 
     public class Texture : Object { }
     public class Texture2D : Texture { }
-    public class Material : Object { }
 
     public class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) { return new Sprite { texture = texture }; }
+        public Texture2D texture { get; }
     }
 
     public class Mesh : Object
