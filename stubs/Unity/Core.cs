@@ -46,8 +46,6 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original) where T : Object { return Instantiate(original, null, false); }
 
-        public static T Instantiate<T>(T original, Transform parent) where T : Object { return Instantiate(original, parent, false); }
-
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         {
             if (IsNull(original)) throw new ArgumentException("The Object you want to instantiate is null.");
@@ -84,8 +82,6 @@ namespace UnityEngine
         // Destruction takes effect at once here (the engine defers it to the end of the frame).
         public static void Destroy(Object obj) { DestroyImmediate(obj); }
 
-        public static void Destroy(Object obj, float t) { DestroyImmediate(obj); }
-
         public static void DestroyImmediate(Object obj)
         {
             if (IsNull(obj)) return;
@@ -114,8 +110,6 @@ namespace UnityEngine
         private bool _activeSelf = true;
         private Transform _transform;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -128,7 +122,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get { return _transform; } }
-        public GameObject gameObject { get { return this; } }
         public int layer { get; set; }
         public bool activeSelf { get { return _activeSelf; } }
 
@@ -264,12 +257,6 @@ namespace UnityEngine
             return default(T);
         }
 
-        public Component GetComponent(Type type)
-        {
-            foreach (Component c in _components) if (type.IsInstanceOfType(c) && !IsNull(c)) return c;
-            return null;
-        }
-
         public Component GetComponent(string type)
         {
             foreach (Component c in _components) if (c.GetType().Name == type && !IsNull(c)) return c;
@@ -290,8 +277,6 @@ namespace UnityEngine
             T[] all = GetComponentsInChildren<T>(includeInactive);
             return all.Length > 0 ? all[0] : default(T);
         }
-
-        public T[] GetComponentsInChildren<T>() { return GetComponentsInChildren<T>(false); }
 
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
@@ -335,15 +320,12 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() { return _go.GetComponent<T>(); }
-        public Component GetComponent(Type type) { return _go.GetComponent(type); }
         public Component GetComponent(string type) { return _go.GetComponent(type); }
         public T[] GetComponents<T>() { return _go.GetComponents<T>(); }
         public T GetComponentInChildren<T>() { return _go.GetComponentInChildren<T>(false); }
         public T GetComponentInChildren<T>(bool includeInactive) { return _go.GetComponentInChildren<T>(includeInactive); }
-        public T[] GetComponentsInChildren<T>() { return _go.GetComponentsInChildren<T>(false); }
         public T[] GetComponentsInChildren<T>(bool includeInactive) { return _go.GetComponentsInChildren<T>(includeInactive); }
         public T GetComponentInParent<T>() { return _go.GetComponentInParent<T>(false); }
-        public T GetComponentInParent<T>(bool includeInactive) { return _go.GetComponentInParent<T>(includeInactive); }
     }
 
     public class Behaviour : Component
@@ -450,7 +432,6 @@ namespace UnityEngine
         }
 
         public Transform parent { get { return _parent; } set { SetParent(value, true); } }
-        public Transform root { get { Transform t = this; while (t._parent != null) t = t._parent; return t; } }
         public int childCount { get { return _children.Count; } }
 
         public Transform GetChild(int index) { return _children[index]; }
@@ -510,8 +491,6 @@ namespace UnityEngine
         public Quaternion localRotation { get { return _lr; } set { _lr = Quaternion.Normalize(value); } }
         public Vector3 localScale { get { return _ls; } set { _ls = value; } }
 
-        public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
-
         public Vector3 position
         {
             get { return _parent == null ? localPosition : _parent.localToWorldMatrix.MultiplyPoint3x4(localPosition); }
@@ -528,10 +507,6 @@ namespace UnityEngine
         {
             get { return _parent == null ? _ls : Vector3.Scale(_parent.lossyScale, _ls); }
         }
-
-        public Vector3 forward { get { return rotation * Vector3.forward; } }
-        public Vector3 up { get { return rotation * Vector3.up; } }
-        public Vector3 right { get { return rotation * Vector3.right; } }
 
         public Matrix4x4 localToWorldMatrix
         {
