@@ -89,9 +89,7 @@ namespace UnityEngine.Playables
     {
         internal sealed class Data
         {
-            internal bool Destroyed, Playing;
-            internal DirectorUpdateMode Mode = DirectorUpdateMode.GameTime;
-            internal readonly List<AnimationPlayableOutput> Outputs = new List<AnimationPlayableOutput>();
+            internal bool Destroyed;
         }
 
         internal Data _data;
@@ -102,9 +100,10 @@ namespace UnityEngine.Playables
         }
 
         public bool IsValid() { return _data != null && !_data.Destroyed; }
-        public void Play() { _data.Playing = true; }
-        public void Destroy() { _data.Destroyed = true; _data.Playing = false; }
-        public void SetTimeUpdateMode(DirectorUpdateMode value) { _data.Mode = value; }
+        // Nothing evaluates a graph here: playing and the update mode change nothing.
+        public void Play() { }
+        public void Destroy() { _data.Destroyed = true; }
+        public void SetTimeUpdateMode(DirectorUpdateMode value) { }
     }
 }
 
@@ -280,49 +279,32 @@ namespace UnityEngine.Animations
 
     public struct AnimationScriptPlayable
     {
-        internal sealed class Node
-        {
-            internal PlayableGraph Graph;
-            internal IAnimationJob Job; // boxed copy of the job struct
-            internal bool ProcessInputs = true;
-        }
+        private PlayableGraph? _graph;
 
-        internal Node _node;
-
+        // The job is not kept: nothing evaluates a graph here.
         public static AnimationScriptPlayable Create<T>(PlayableGraph graph, T jobData, int inputCount = 0) where T : struct, IAnimationJob
         {
             if (!graph.IsValid()) throw new InvalidOperationException("The PlayableGraph is invalid.");
-            return new AnimationScriptPlayable { _node = new Node { Graph = graph, Job = jobData } };
+            return new AnimationScriptPlayable { _graph = graph };
         }
 
-        public bool IsValid() { return _node != null && _node.Graph.IsValid(); }
+        public bool IsValid() { return _graph != null && _graph.Value.IsValid(); }
 
-        public void SetJobData<T>(T jobData) where T : struct, IAnimationJob { _node.Job = jobData; }
+        public void SetJobData<T>(T jobData) where T : struct, IAnimationJob { }
 
-        public void SetProcessInputs(bool value) { _node.ProcessInputs = value; }
+        public void SetProcessInputs(bool value) { }
     }
 
     public struct AnimationPlayableOutput
     {
-        internal sealed class Data
-        {
-            internal Animator Target;
-            internal AnimationScriptPlayable Source;
-            internal AnimationStreamSource StreamSource;
-            internal ushort SortingOrder;
-        }
-
-        internal Data _data;
-
+        // An output records nothing: nothing evaluates a graph here.
         public static AnimationPlayableOutput Create(PlayableGraph graph, string name, Animator target)
         {
             if (!graph.IsValid()) throw new InvalidOperationException("The PlayableGraph is invalid.");
-            AnimationPlayableOutput o = new AnimationPlayableOutput { _data = new Data { Target = target } };
-            graph._data.Outputs.Add(o);
-            return o;
+            return new AnimationPlayableOutput();
         }
 
-        public void SetSourcePlayable(AnimationScriptPlayable value) { _data.Source = value; }
+        public void SetSourcePlayable(AnimationScriptPlayable value) { }
     }
 }
 
@@ -337,7 +319,7 @@ namespace UnityEngine.Experimental.Animations
 
     public static class AnimationPlayableOutputExtensions
     {
-        public static void SetAnimationStreamSource(this AnimationPlayableOutput output, AnimationStreamSource streamSource) { output._data.StreamSource = streamSource; }
-        public static void SetSortingOrder(this AnimationPlayableOutput output, ushort sortingOrder) { output._data.SortingOrder = sortingOrder; }
+        public static void SetAnimationStreamSource(this AnimationPlayableOutput output, AnimationStreamSource streamSource) { }
+        public static void SetSortingOrder(this AnimationPlayableOutput output, ushort sortingOrder) { }
     }
 }
