@@ -191,8 +191,8 @@ namespace ValheimArmory.Duals
         /// </summary>
         internal static string CarrierFor(PairStyle style, ItemDrop.ItemData right)
         {
-            var prefab = right?.m_dropPrefab ?? ObjectDB.instance?.m_items.Find(go => go.GetComponent<ItemDrop>()?.m_itemData == right);
-            if (prefab != null && IsFieldTool(right))
+            var prefab = IsFieldTool(right) ? right.m_dropPrefab ?? ObjectDB.instance?.m_items.Find(go => go.GetComponent<ItemDrop>()?.m_itemData == right) : null;
+            if (prefab != null)
                 return DualPairs.Prefix + KindTool + "_" + Utils.GetPrefabName(prefab);
             string skill = right?.m_shared != null ? right.m_shared.m_skillType.ToString() : null;
             if (skill == null || Array.IndexOf(SkillNames, skill) < 0) skill = SkillNames[0];
