@@ -1,5 +1,6 @@
 // Host example: does BepInEx's part (loads RenvitroCore, then the add-on) and the game's part
-// (item database, a local player with weapons in the bag, the inventory window, the message HUD, the event system, the frame loop).
+// (item database, a local player with weapons in the bag, the inventory window, the message HUD,
+// the event system, the frame loop).
 using System;
 using BepInEx;
 using BepInEx.Bootstrap;
