@@ -41,6 +41,13 @@ public class UnlockTests
             Assert.Contains("T_SWORD", p.m_customData[AttackUnlocks.KUsed]);
             Assert.Equal("Swords 0: Sword/mace swing 1 learned - set it in the Combo tab", MessageHud.instance.m_lastMessage);
 
+            // A sword with a skill of its own and a five-swing chain has neither a track nor a
+            // default chain: it can't combo, so it swings vanilla.
+            ItemDrop.ItemData mod = sword.Clone();
+            mod.m_shared = new ItemDrop.ItemData.SharedData { m_itemType = sword.m_shared.m_itemType, m_skillType = (Skills.SkillType)1001, m_attack = sword.m_shared.m_attack.Clone() };
+            mod.m_shared.m_attack.m_attackChainLevels = 5;
+            Assert.Null(ComboCatalog.Effective(mod, false, p, out _));
+
             p.GetSkills().SetLevel(Skills.SkillType.Swords, 25f);
             Assert.Equal(4, AttackUnlocks.PrimaryCap(p, sword));
             Assert.Equal(4, ComboCatalog.Effective(sword, false, p, out _).Count);

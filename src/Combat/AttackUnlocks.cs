@@ -1090,6 +1090,8 @@ namespace ValheimArmory.Combat
                 var dc = ComboCatalog.DefaultChain(w, false);
                 if (dc != null && dc.Count > 0)
                     avail.Add(ComboCatalog.Row(dc[0]));
+                else if (track == null) // nor a default chain: nothing to play, so it can't combo and swings vanilla
+                    return null;
             }
             // When every primary row of the track is available, the rows repeat cyclically to fill
             // PrimaryCap: a sword with cap 5 plays SW1, SW2, SW3, SW1, SW2. When some are missing,
