@@ -68,6 +68,9 @@ public class VisualTests
             GameObject standGo = new GameObject("itemstand", typeof(ZNetView), typeof(ItemStand));
             standGo.GetComponent<ItemStand>().SetItem(c);
             Assert.Single(standGo.GetComponentsInChildren<Transform>(true), t => t.name == "vga_pair_x");
+            // The stand's periodic refresh sets the same item again: still one composite.
+            standGo.GetComponent<ItemStand>().SetItem(c);
+            Assert.Single(standGo.GetComponentsInChildren<Transform>(true), t => t.name == "vga_pair_x");
             Object.Destroy(drop);
             Object.Destroy(standGo);
         }

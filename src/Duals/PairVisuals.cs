@@ -421,6 +421,8 @@ internal static class PairVisuals
             var visual = _standVisual(__instance);
             var nv = _standView(__instance);
             if (visual == null || nv == null || !nv.IsValid()) return;
+            // A refresh with the same item keeps the visual, and the composite already under it.
+            if (visual.transform.Find("vga_pair_x") != null) return;
 
             // PairInfo from the stand's ZDO, loaded into a clone of the prefab's item data.
             var ic = src.GetComponent<ItemDrop>().m_itemData.Clone();
