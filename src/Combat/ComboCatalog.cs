@@ -222,7 +222,7 @@ internal static class ComboCatalog
     /// <summary>
     /// Accepts only horizontal, vertical or area attacks with an animation name. Any name
     /// containing one of the listed words, compared in lower case, is rejected, e.g. "Throw_Spear"
-    /// fails on "throw".
+    /// fails on "throw"; "eat" counts only as a whole word between underscores, so "greatsword" passes.
     /// </summary>
     private static bool MeleeAttack(Attack a)
     {
@@ -231,7 +231,7 @@ internal static class ComboCatalog
             a.m_attackType != Attack.AttackType.Area) return false;
         string an = a.m_attackAnimation.ToLowerInvariant();
         foreach (string bad in new[] { "bow", "throw", "staff", "block", "crossbow", "fishing", "magic", "spell", "summon", "eat", "emote" })
-            if (an.Contains(bad)) return false;
+            if (bad == "eat" ? an.Split('_').Contains(bad) : an.Contains(bad)) return false;
         return true;
     }
 
