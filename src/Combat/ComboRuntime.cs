@@ -362,12 +362,13 @@ internal static class ComboRuntime
             return r;
         }
         // Secondaries read their own position curve and never get strain; primaries from index 3
-        // (link 4) on count as ramp links and pay Strain.
+        // (link 4) on, or past a longer vanilla chain (link 5 for twin axes and Swings pairs),
+        // count as ramp links and pay Strain.
         if (secondary) AttackUnlocks.CurveS(n, out r.PosDmg, out r.PosStam);
         else
         {
             AttackUnlocks.CurveP(n, out r.PosDmg, out r.PosStam);
-            r.Ramp = n >= 3;
+            r.Ramp = n >= Math.Max(3, ComboCatalog.VanillaLen(w));
             r.Strain = r.Ramp ? Strain(p, w) : 1f;
         }
         r.Dmg = baseDmg * r.PosDmg;
