@@ -318,7 +318,7 @@ internal static class PairVisuals
     internal static GameObject? Composite(string rPrefab, int rVar, int rQ, string lPrefab, int lVar, int lQ,
                                           Transform parent)
     {
-        // The fixed name lets Drop_Post detect that a composite already exists.
+        // The fixed name lets Drop_Post and Stand_Post detect that a composite already exists.
         var root = new GameObject("vga_pair_x").transform;
         root.SetParent(parent, false);
 
