@@ -113,7 +113,7 @@ namespace ValheimArmory.Combat
             Enabled = VgConfig.Bind(cfg, "Combos", "AttackUnlocks", true,
                 "0.22.0 (Peter 12-10): attacks are learned by using a weapon and training its vanilla skill (raw level, no gear / food bonuses); chain length grows with skill (3 / 4 / 5 / 6 links at 0 / 20 / 40 / 60). Off = every attack open and every chain BaseMaxLinks long (the position damage curve still applies).");
             BaseMaxLinks = VgConfig.Bind(cfg, "Combos", "BaseMaxLinks", 6,
-                new ConfigDescription("0.22.0: longest primary chain without Saga (Saga feats add up to 8).", new AcceptableValueRange<int>(1, 8)));
+                new ConfigDescription("0.22.0: longest primary chain without Saga (Saga feats add up to 8).", new AcceptableValueRange<int>(1, ComboCatalog.MaxLinks)));
             // Entries 1-8 give the peak level each primary link needs, and '-' parses as -1. With
             // the default, peak 0 gives 3 links, 20 gives 4, 40 gives 5 and 60 gives 6. The last
             // two entries are filled only when BaseMaxLinks is 7 or 8.
@@ -132,7 +132,7 @@ namespace ValheimArmory.Combat
             PovSkillFreeze = VgConfig.Bind(cfg, "Combos", "PovSkillFreeze", PovMode.Auto,
                 "0.22.0: Auto = when Path of Valheiman freezes skills, levels are ignored (the first swing learns a whole track) and the length is BaseMaxLinks.");
             ForeignSkillLinks = VgConfig.Bind(cfg, "Combos", "ForeignSkillLinks", 4,
-                new ConfigDescription("0.22.0: chain length of weapons with a non-vanilla skill (their own moveset is open on that weapon).", new AcceptableValueRange<int>(1, 8)));
+                new ConfigDescription("0.22.0: chain length of weapons with a non-vanilla skill (their own moveset is open on that weapon).", new AcceptableValueRange<int>(1, ComboCatalog.MaxLinks)));
             // Parsed by CurveS as damage:stamina pairs for links 1-3. A pair that fails to parse
             // or is not positive keeps that link's built-in value.
             SecondaryCurve = VgConfig.Bind(cfg, "Combos", "SecondaryCurve", "2.5:2,3:2.6,3.5:3.2",
@@ -262,7 +262,7 @@ namespace ValheimArmory.Combat
         /// </summary>
         internal static string BaseKey(AtkRow r) => r?.BaseKey ?? r?.Key;
         internal static bool IsTwin(AtkRow r) => r != null && TwinKeys.Contains(BaseKey(r));
-        // 0.23.0 (7.2.6 "an unused-weapon indicator"): Lockable now covers every family the editor
+        // 0.23.0: Lockable now covers every family the editor
         // offers - the track indicator iterates TracksOf, so default-playable rows need their tracks.
         internal static bool Lockable(AtkRow r) => r != null && ByKey.ContainsKey(BaseKey(r));
 
@@ -374,9 +374,9 @@ namespace ValheimArmory.Combat
             // entry without a colon, or with a name or number that does not parse, is skipped.
             foreach (var kv in ReadSet(d, KPeak))
             {
-                int c2 = kv.IndexOf(':');
-                if (c2 > 0 && Enum.TryParse(kv.Substring(0, c2), out Skills.SkillType ps)
-                    && int.TryParse(kv.Substring(c2 + 1), NumberStyles.Integer, CultureInfo.InvariantCulture, out int pl))
+                int colon = kv.IndexOf(':');
+                if (colon > 0 && Enum.TryParse(kv.Substring(0, colon), out Skills.SkillType ps)
+                    && int.TryParse(kv.Substring(colon + 1), NumberStyles.Integer, CultureInfo.InvariantCulture, out int pl))
                     n.Peak[ps] = pl;
             }
             Cache.Add(p, n);
@@ -414,7 +414,7 @@ namespace ValheimArmory.Combat
                 // a missing field, makes the level read as 0.
                 if (_skillData == null)
                     _skillData = AccessTools.FieldRefAccess<Skills, Dictionary<Skills.SkillType, Skills.Skill>>("m_skillData");
-                var dict = _skillData((Skills)p.GetSkills());
+                var dict = _skillData(p.GetSkills());
                 // The 0.0001 makes 19.99995 read as 20. Only the stored level is read, so item,
                 // food and effect modifiers never count.
                 return dict != null && dict.TryGetValue(sk, out var s) && s != null
@@ -603,9 +603,9 @@ namespace ValheimArmory.Combat
                 var pd = PairOf(w);
                 if (pd?.RI != null && pd.LI != null)
                 {
-                    int r1 = Raw(p, pd.RI.m_shared.m_skillType), r2 = Raw(p, pd.LI.m_shared.m_skillType);
-                    if (r1 < lv) msg += "; right hand: " + pd.RI.m_shared.m_skillType + " " + r1 + "/" + lv;
-                    if (r2 < lv) msg += "; left hand: " + pd.LI.m_shared.m_skillType + " " + r2 + "/" + lv;
+                    int rightRaw = Raw(p, pd.RI.m_shared.m_skillType), leftRaw = Raw(p, pd.LI.m_shared.m_skillType);
+                    if (rightRaw < lv) msg += "; right hand: " + pd.RI.m_shared.m_skillType + " " + rightRaw + "/" + lv;
+                    if (leftRaw < lv) msg += "; left hand: " + pd.LI.m_shared.m_skillType + " " + leftRaw + "/" + lv;
                 }
                 return msg;
             }
@@ -668,11 +668,11 @@ namespace ValheimArmory.Combat
             // The result is cached until LinkSkillLevels changes. Index i is the level for link
             // i+1.
             if (_linkLv != null) return _linkLv;
-            var v = new int[8];
+            var v = new int[ComboCatalog.MaxLinks];
             var s = (LinkSkillLevels?.Value ?? "0,0,0,20,40,60,-,-").Split(',');
             // A missing entry, '-' or any non-integer becomes -1, meaning the entry is filled only
             // by BaseMaxLinks. Negative numbers clamp to 0.
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < ComboCatalog.MaxLinks; i++)
                 v[i] = i < s.Length && int.TryParse(s[i].Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int x) ? Math.Max(0, x) : -1;
             return _linkLv = v;
         }
@@ -699,27 +699,27 @@ namespace ValheimArmory.Combat
             nextLevel = -1;
             // BaseMaxLinks clamped to 1-8. It is returned unchanged when locking is inactive or
             // skills are frozen, and it limits the skill-based count below.
-            int floor = Mathf.Clamp(BaseMaxLinks?.Value ?? 6, 1, 8);
+            int baseMax = Mathf.Clamp(BaseMaxLinks?.Value ?? 6, 1, ComboCatalog.MaxLinks);
             // 0.22.8: a foreign weapon gets its own animations, so it never needs the vanilla floor.
             if (!Active || PovFrozen)
-                return floor;
+                return baseMax;
             // A foreign weapon's length is the fixed ForeignSkillLinks and ignores skill entirely.
             if (Foreign(w))
-                return Mathf.Clamp(ForeignSkillLinks?.Value ?? 4, 1, 8);
+                return Mathf.Clamp(ForeignSkillLinks?.Value ?? 4, 1, ComboCatalog.MaxLinks);
             // Length uses the peak, so a raw level that later drops keeps the longer chain.
             int lvl = Peak(p, LengthSkill(w));
             var lv = LinkLevels();
             int n = 0;
             // Counts links in order until the first unmet level. With the defaults and peak 25:
             // three 0-entries, then 20 gives 4, then 40 is unmet, so n is 4 and nextLevel is 40.
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < ComboCatalog.MaxLinks; i++)
             {
                 // A '-' adds a link only while every earlier entry counted and the index is below
                 // the limit. With BaseMaxLinks 8 and peak 60, the two trailing '-' entries take n
                 // from 6 to 8; with 6 they stop at 6.
                 if (lv[i] < 0)
                 {
-                    if (i >= floor || n != i) // a '-' entry continues only below the configured floor
+                    if (i >= baseMax || n != i) // a '-' entry continues only below the configured maximum
                         break;
                     n++;
                 }
@@ -732,8 +732,8 @@ namespace ValheimArmory.Combat
                 }
             }
             // A weapon whose own vanilla chain is longer never loses a swing to the settings.
-            n = Math.Max(Math.Min(n, floor), VanillaLen(w));
-            return Mathf.Clamp(n, 1, 8);
+            n = Math.Max(Math.Min(n, baseMax), VanillaLen(w));
+            return Mathf.Clamp(n, 1, ComboCatalog.MaxLinks);
         }
 
         /// <summary>
@@ -761,7 +761,7 @@ namespace ValheimArmory.Combat
             // The Saga bonus can lift the cap past BaseMaxLinks, up to 8. A base of 6 plus 3 Saga
             // links becomes 9 and is clamped to 8.
             int cap = BaseCap(p, w, out _) + SagaPrimary(p, w);
-            return Mathf.Clamp(cap, 1, 8);
+            return Mathf.Clamp(cap, 1, ComboCatalog.MaxLinks);
         }
 
         internal static int SecondaryCap(Player p, ItemDrop.ItemData w)
@@ -950,7 +950,7 @@ namespace ValheimArmory.Combat
                     // The left guard is the mirrored ("m") secondary of the left half. It is added
                     // only while the chain is below SecondaryCap, so with a cap of 1 only the
                     // right guard appears.
-                    var shl = ComboCatalog.Row(ComboCatalog.HalfSecondary(pd.LI) + "m");
+                    var shl = ComboCatalog.Row(ComboCatalog.HalfSecondary(pd.LI) + ComboCatalog.MirrorSuffix);
                     if (shr != null && Usable(p, w, shr)) chain.Add(shr);
                     if (shl != null && Usable(p, w, shl) && chain.Count < sc) chain.Add(shl);
                     return chain;
@@ -1024,7 +1024,7 @@ namespace ValheimArmory.Combat
                     foreach (var k in FamilyKeys(rf))
                     {
                         var r = ComboCatalog.Row(k);
-                        var l = ComboCatalog.Row(k + "m");
+                        var l = ComboCatalog.Row(k + ComboCatalog.MirrorSuffix);
                         if ((r != null && Usable(p, w, r)) || (l != null && Usable(p, w, l)))
                             pool.Add(k);
                     }
@@ -1036,7 +1036,7 @@ namespace ValheimArmory.Combat
                     // SW2m and then stops on SW1.
                     for (int i = 0; i < pc; i++)
                     {
-                        string k = pool[i % pool.Count] + (i % 2 == 1 ? "m" : "");
+                        string k = pool[i % pool.Count] + (i % 2 == 1 ? ComboCatalog.MirrorSuffix : "");
                         var r = ComboCatalog.Row(k);
                         if (r == null || !used.Add(k))
                             break;
@@ -1125,7 +1125,7 @@ namespace ValheimArmory.Combat
             var l = new List<AtkRow>();
             foreach (var k in FamilyKeys(fam))
             {
-                var r = ComboCatalog.Row(left ? k + "m" : k);
+                var r = ComboCatalog.Row(left ? k + ComboCatalog.MirrorSuffix : k);
                 if (r != null && Usable(p, w, r))
                     l.Add(r);
             }
@@ -1405,12 +1405,12 @@ namespace ValheimArmory.Combat
         /// </summary>
         private static int CapFor(int peak)
         {
-            int floor = Mathf.Clamp(BaseMaxLinks?.Value ?? 6, 1, 8);
+            int baseMax = Mathf.Clamp(BaseMaxLinks?.Value ?? 6, 1, ComboCatalog.MaxLinks);
             var lv = LinkLevels();
             int n = 0;
-            for (int i = 0; i < 8 && lv[i] >= 0 && peak >= lv[i]; i++)
+            for (int i = 0; i < ComboCatalog.MaxLinks && lv[i] >= 0 && peak >= lv[i]; i++)
                 n++;
-            return Math.Min(n, floor);
+            return Math.Min(n, baseMax);
         }
 
         // ---------------- 0.22.0: veteran grant at first load ----------------

@@ -441,7 +441,7 @@ internal static class ComboRuntime
             // Candidate for the other hand: a mirrored row goes back to its base row, a single row
             // tries its key with "m" appended, and dual-axe rows pick DA1 or DA2 by hand.
             if (row.Mirrored) alt = ComboCatalog.Row(row.BaseKey);
-            else if (row.Single) alt = ComboCatalog.Row(row.Key + "m");
+            else if (row.Single) alt = ComboCatalog.Row(row.Key + ComboCatalog.MirrorSuffix);
             else if (row.Family == "dual_axes") alt = ComboCatalog.Row(h == 2 ? "DA2" : "DA1");
             // The candidate is used only if it really swings from the wanted hand; otherwise the
             // original row stays.
