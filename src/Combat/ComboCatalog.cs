@@ -178,9 +178,7 @@ internal static class ComboCatalog
         _joins = new Dictionary<string, float>(StringComparer.Ordinal);
         // Each token is FROM>TO=seconds. Only the listed direction is stored, so "AX1>AX2" gives
         // no value for "AX2>AX1".
-        const string joinsData =
-            "SW1>SW2=1.39;SW1>KN2=0.71;SW1>GS2=0.89;SW1>AX2=0.98;SW2>SW3=2.27;SW2>KN2=1.04;SW2>AX2=1.31;SW2>GS2=1.42;SW3>AT2=0.32;SW3>AT3=0.32;SW3>AT1=0.32;AX1>AX2=0.44;AX1>BA2=0.37;AX1>KN2=0.63;AX1>GS2=0.75;AX2>AX3=0.00;AX2>SW1=0.44;AX2>AT1=0.49;AX2>AT3=0.49;AX3>AX2=0.20;AX3>BA2=0.46;AX3>GS2=0.63;KN1>KN2=0.43;KN1>GS2=0.89;KN1>BA2=0.89;KN1>AX2=0.91;KN2>KN3=0.43;KN2>KN1=0.38;KN2>AX3=0.40;KN2>SP1=0.42;KN3>GS2=0.68;KN3>SL1=0.70;KN3>KN2=0.75;SP1>SL1=0.61;SP1>BA2=0.65;SP1>KN2=0.77;DK1>DK2=0.06;DK1>DA2=0.32;DK1>DA4=0.49;DK1>DK3=1.17;DK2>DK3=1.16;DK2>DA1=0.67;DK2>DK1=0.69;DK2>DA3=0.95;DK3>DK1=0.00;DK3>DA1=0.45;DK3>DA3=0.62;DA1>DA2=0.45;DA1>DK2=0.50;DA1>DA4=0.78;DA1>DK3=0.97;DA2>DA3=0.34;DA2>DK1=0.46;DA2>DA1=0.73;DA2>DK3=1.14;DA3>DA4=0.24;DA3>DA2=0.36;DA3>DK2=0.37;DA3>DK3=1.33;DA4>DA1=0.60;DA4>DK1=0.68;DA4>DA3=0.82;GS1>GS2=0.20;GS1>KN2=0.48;GS1>AX2=0.60;GS1>BA2=0.80;GS2>GS3=0.48;GS2>GS1=0.70;GS2>BA3=0.93;GS2>SC1=1.24;GS3>BA1=0.54;GS3>AT1=0.68;GS3>AT2=0.68;BA1>BA2=0.05;BA1>AX2=0.47;BA1>KN2=0.67;BA1>SL1=0.72;BA2>BA3=1.07;BA2>AX3=0.44;BA2>AT3=0.46;BA2>AT1=0.46;BA3>BA1=0.19;BA3>SW2=0.63;BA3>KN3=0.64;AT1>AT2=0.73;AT1>BA1=0.50;AT1>KN3=0.58;AT1>AX1=0.60;AT2>AT3=0.65;AT2>KN3=0.51;AT2>AT1=0.65;AT2>BA3=0.69;AT3>BA3=0.55;AT3>KN3=0.86;AT3>BA1=0.92;SL1>GS2=0.66;SL1>BA1=0.69;SL1>SW2=0.70;SC1>KN2=0.42;SC1>GS2=0.58;SC1>AX2=0.66;FI1>FI2=0.29;FI2>FI1=0.50;";
-        foreach (string tok in joinsData.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
+        foreach (string tok in ComboTable.Joins.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
         {
             int eq = tok.IndexOf('=');
             // A token with no '=' or with '=' first is ignored. A duplicate pair keeps the last
@@ -356,8 +354,8 @@ internal static class ComboCatalog
                     if (existing.FromDonorSecondary || existing.Key == "SL1")
                     {
                         existing.Name = name + " " + verb + " (" + existing.Name + ")";
-                        if (_byKey.TryGetValue(existing.Key + MirrorSuffix, out AtkRow m2))
-                            m2.Name = existing.Name + " (left)";
+                        if (_byKey.TryGetValue(existing.Key + MirrorSuffix, out AtkRow mirror))
+                            mirror.Name = existing.Name + " (left)";
                     }
                     continue;
                 }
@@ -956,8 +954,8 @@ internal static class ComboCatalog
                             // m: the left half for mirrored rows, the right for the rest.
                             if (fam == "knife" && (m ? Ll : Rl) > 1f)
                             {
-                                ComboEntry last = l.FirstOrDefault(x => x.Row == r);
-                                if (last != null) last.Warn = "a half is over 1.0 m";
+                                ComboEntry entry = l.FirstOrDefault(x => x.Row == r);
+                                if (entry != null) entry.Warn = "a half is over 1.0 m";
                             }
                         }
             return;
@@ -1142,7 +1140,7 @@ internal static class ComboCatalog
         if (ValheimArmory.Duals.PairCore.IsPair(it)) return true;
         AtkTrack t = AttackUnlocks.TrackOf(it);
         // A track counts when any of its rows is marked "S" or "P/S" in its fourth field.
-        return t != null && t.Rows.Any(x => x.Item4 == "S" || x.Item4 == "P/S");
+        return t != null && t.Rows.Any(x => x.Placement == "S" || x.Placement == "P/S");
     }
 
     /// <summary>HandSetting value for one index: 'A' (alternate), 'R' or 'L'.

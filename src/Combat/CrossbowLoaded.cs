@@ -61,9 +61,8 @@ namespace ValheimArmory.Combat
             if (!_firing) return;
             if (___m_weaponLoaded != null && ___m_weaponLoaded.m_customData != null)
                 ___m_weaponLoaded.m_customData.Remove(Key);
-            Humanoid h = __instance;
             // The loaded slot and the current weapon can be different items, so both lose the tag.
-            ItemDrop.ItemData cur = h.GetCurrentWeapon();
+            ItemDrop.ItemData cur = __instance.GetCurrentWeapon();
             if (cur != null && cur.m_customData != null) cur.m_customData.Remove(Key);
         }
 
