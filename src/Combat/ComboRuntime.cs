@@ -350,10 +350,10 @@ internal static class ComboRuntime
         // or the donor's multiplier.
         if (secondary && AttackUnlocks.Utility(w))
         {
-            var cds = ComboCatalog.DefaultChain(w, true);
-            var isCsd = !pair && cds != null && cds.Count > 0 && cds[0] == row.Key && s.m_secondaryAttack != null && row.FromDonorSecondary;
-            r.Dmg = isCsd ? s.m_secondaryAttack.m_damageMultiplier : ownFam ? baseDmg : DonorMul(row);
-            r.Stamina = isCsd ? s.m_secondaryAttack.m_attackStamina : baseSt;
+            var baseList = ComboCatalog.DefaultChain(w, true);
+            var ownSecondary = !pair && baseList != null && baseList.Count > 0 && baseList[0] == row.Key && s.m_secondaryAttack != null && row.FromDonorSecondary;
+            r.Dmg = ownSecondary ? s.m_secondaryAttack.m_damageMultiplier : ownFam ? baseDmg : DonorMul(row);
+            r.Stamina = ownSecondary ? s.m_secondaryAttack.m_attackStamina : baseSt;
             r.Weight = 1f;
             r.Utility = true;
             // All three damage figures are the same capped value, so the player and boss caps at
@@ -477,7 +477,7 @@ internal static class ComboRuntime
         // The weapon's own secondary is reused only for the first row of its default secondary
         // chain and only when that row comes from a donor secondary; other rows borrow from their
         // donor.
-        var isCsd = row.FromDonorSecondary && !pair && baseList != null && baseList.Count > 0
+        var ownSecondary = row.FromDonorSecondary && !pair && baseList != null && baseList.Count > 0
             && baseList[0] == row.Key && s.m_secondaryAttack != null;
         Attack a;
         // Only a primary-chain row of the weapon's own family on a non-pair weapon with a primary
@@ -485,7 +485,7 @@ internal static class ComboRuntime
         // take the borrowing path.
         if (row.FromDonorSecondary || pair || !(row.Family == ComboCatalog.OwnFamily(w) && s.m_attack != null))
         {
-            if (isCsd) a = s.m_secondaryAttack.Clone();
+            if (ownSecondary) a = s.m_secondaryAttack.Clone();
             else
             {
                 var donor = ObjectDB.instance?.GetItemPrefab(row.Donor)?.GetComponent<ItemDrop>()?.m_itemData.m_shared;
@@ -504,10 +504,10 @@ internal static class ComboRuntime
                     if (sr > 0) a.m_attackRange = sr;
                 }
                 // 0.21.0: the half-swing secondary link becomes an area hit with a fixed force
-                bool hLF = row.BaseKey == "SL1" && secondary;
+                bool halfSwing = row.BaseKey == "SL1" && secondary;
                 // The half-swing secondary becomes an area hit; later hit-shape copies check this
                 // flag so they do not turn it back into another type.
-                if (hLF) { a.m_attackType = Attack.AttackType.Area; a.m_forceMultiplier = 2f; }
+                if (halfSwing) { a.m_attackType = Attack.AttackType.Area; a.m_forceMultiplier = 2f; }
                 // 0.19.8: an own-family single link on a pair takes its hit shape from the player's own item of that hand
                 if (pair && row.Single)
                 {
@@ -518,7 +518,7 @@ internal static class ComboRuntime
                     // when that item belongs to the row's family and has an animation.
                     if (ba != null && ComboCatalog.OwnFamily(owner) == row.Family && !string.IsNullOrEmpty(ba.m_attackAnimation))
                     {
-                        if (!hLF) a.m_attackType = ba.m_attackType;   // keep Area above
+                        if (!halfSwing) a.m_attackType = ba.m_attackType;   // keep Area above
                         a.m_attackAngle = ba.m_attackAngle;
                         a.m_attackHeight = ba.m_attackHeight;
                         a.m_attackRayWidth = ba.m_attackRayWidth;
@@ -556,7 +556,7 @@ internal static class ComboRuntime
                 }
                 // swap-only rule: a 1H weapon on a 2H trigger keeps its own emitting shape (the ray follows the
                 // real hand); identical triggers borrow natively, same as pair links
-                if (!pair && IsOneHandItem(w) && row.Hands == "2H" && s.m_attack != null && !hLF)
+                if (!pair && IsOneHandItem(w) && row.Hands == "2H" && s.m_attack != null && !halfSwing)
                 {
                     // Copies type, angle, height, width, offset and terrain hitting from the
                     // weapon's own primary; range and per-hit damage falloff stay as set above.
@@ -577,7 +577,7 @@ internal static class ComboRuntime
                     a.m_specialHitSkill = os.m_specialHitSkill;
                     a.m_specialHitType = os.m_specialHitType;
                     // 0.19.7: pickaxe links use the primary's own hit shape
-                    if (s.m_skillType == Skills.SkillType.Pickaxes && !hLF)
+                    if (s.m_skillType == Skills.SkillType.Pickaxes && !halfSwing)
                     {
                         a.m_attackType = os.m_attackType;
                         a.m_attackAngle = os.m_attackAngle;
@@ -743,15 +743,15 @@ internal static class ComboRuntime
                 // resolved per hand regardless.
                 if (Enabled != null && !Enabled.Value && !TryMode && !PairCore.IsPair(__instance?.GetCurrentWeapon()))
                     return true;
-                var sv = __instance as Player;
+                var player = __instance as Player;
                 // Only the local player's swings are rebuilt; remote players and creatures run
                 // vanilla.
-                if (sv == null || sv != Player.m_localPlayer) return true;
-                var w = ((Humanoid)sv).GetCurrentWeapon();
+                if (player == null || player != Player.m_localPlayer) return true;
+                var w = player.GetCurrentWeapon();
                 if (w?.m_shared == null) return true;
                 var pair = PairCore.IsPair(w);
                 if (!pair && Enabled != null && !Enabled.Value) return true;
-                var list = ComboCatalog.Effective(w, secondaryAttack, sv, out var stored);
+                var list = ComboCatalog.Effective(w, secondaryAttack, player, out var stored);
                 // An empty learned list while unlocks are active refuses the swing outright
                 // (returning false skips vanilla and reports failure through __result), with a
                 // message at most every three seconds.
@@ -762,8 +762,8 @@ internal static class ComboRuntime
                     if (Time.time - _refuseMsg > 3f && MessageHud.instance != null)
                     {
                         _refuseMsg = Time.time;
-                        var ur = AttackUnlocks.UtilityRow(sv, w);
-                        var why = ur != null ? AttackUnlocks.LockText(sv, w, ur) : null;
+                        var ur = AttackUnlocks.UtilityRow(player, w);
+                        var why = ur != null ? AttackUnlocks.LockText(player, w, ur) : null;
                         MessageHud.instance.ShowMessage(MessageHud.MessageType.TopLeft, "No " + (secondaryAttack ? "secondary " : "")
                             + "attack learned yet" + (why != null ? ": " + why : "."), 0, null, false, true);
                     }
@@ -778,7 +778,7 @@ internal static class ComboRuntime
                 // active chain, and either a swing still running or the last activity within
                 // ChainWindow; otherwise it starts again at link 1.
                 if (ReferenceEquals(_lastItem, w) && _lastSec == secondaryAttack && _lastIndex >= 0
-                    && (((Character)sv).InAttack() || Time.time - _lastActive <= (ChainWindow?.Value ?? 1f)))
+                    && (player.InAttack() || Time.time - _lastActive <= (ChainWindow?.Value ?? 1f)))
                     n = _lastIndex + 1;
                 // Wraps past the last link. Example: three links with last index 2 gives 3, which
                 // becomes 0.
@@ -796,8 +796,8 @@ internal static class ComboRuntime
                 var nxt = list[(n + 1) % list.Count];
                 info.NoEarlyChain = nxt.Trigger == row.Trigger;
                 // Finishers are looked up for primary chains only.
-                if (!secondaryAttack) info.Finisher = AttackUnlocks.FinisherAt(sv, list, n);
-                var a = Build(w, row, n, list.Count, secondaryAttack, sv, info);
+                if (!secondaryAttack) info.Finisher = AttackUnlocks.FinisherAt(player, list, n);
+                var a = Build(w, row, n, list.Count, secondaryAttack, player, info);
                 // A failed build falls back to vanilla with no state, so nothing is swapped or
                 // restored.
                 if (a == null) return true;
@@ -806,7 +806,7 @@ internal static class ComboRuntime
                 __state = new Swap { S = w.m_shared, IsSec = secondaryAttack, Old = secondaryAttack ? w.m_shared.m_secondaryAttack : w.m_shared.m_attack, Info = info, Index = n, Stamina = a.m_attackStamina };
                 if (secondaryAttack) w.m_shared.m_secondaryAttack = a; else w.m_shared.m_attack = a;
                 // track our 1H-on-2H force before the anim swap
-                var forced = !pair && IsOneHandItem(w) && row.Hands == "2H" && LeftRef(sv) == null;
+                var forced = !pair && IsOneHandItem(w) && row.Hands == "2H" && LeftRef(player) == null;
                 // Mirror messages go out for pair links, mirrored rows and a one-hand weapon on a
                 // two-hand trigger with the left hand empty; the mask argument is 3 for synced
                 // links, the row's trail mask for other pairs and 1 otherwise.
@@ -815,7 +815,7 @@ internal static class ComboRuntime
                     // Mirroring is requested only when the row is mirrored and the mirror rig is
                     // enabled and supported.
                     var mir = row.Mirrored && (MirrorRig.Enabled?.Value ?? true) && !MirrorRig.Unsupported;
-                    MirrorNet.Send(sv, mir, pair ? (sync ? 3 : DualPairs.TrailMask(row)) : 1, forced, sync);
+                    MirrorNet.Send(player, mir, pair ? (sync ? 3 : DualPairs.TrailMask(row)) : 1, forced, sync);
                     __state.SentMirror = mir;
                 }
             }
@@ -840,7 +840,7 @@ internal static class ComboRuntime
                 {
                     if (__state.SentMirror) MirrorNet.Send(__instance as Player, false, 3, false, false);
                     // 0.19.3: a swing rejected for lack of stamina resets the chain
-                    if (!((Character)__instance).InAttack() && __state.Stamina > 0f && !((Character)__instance).HaveStamina(__state.Stamina + 0.1f))
+                    if (!__instance.InAttack() && __state.Stamina > 0f && !__instance.HaveStamina(__state.Stamina + 0.1f))
                         ResetChain("stamina");
                 }
                 catch { }
@@ -1042,7 +1042,7 @@ internal static class ComboRuntime
                 if (hit == null || Player.m_localPlayer == null || __instance == Player.m_localPlayer || hit.GetAttacker() != Player.m_localPlayer) return;
                 // The damage is matched to the local player's current attack, not to the hit
                 // itself, so it reflects whichever link is running when damage lands.
-                var info = InfoOf(CurAttackRef((Humanoid)Player.m_localPlayer));
+                var info = InfoOf(CurAttackRef(Player.m_localPlayer));
                 if (info == null || info.Dmg <= 0.0001f) return;
                 // Players take PvpDmg, bosses BossDmg, everyone else the plain damage, which never
                 // scales.
@@ -1086,7 +1086,7 @@ internal static class ComboRuntime
             {
                 var p = Player.m_localPlayer;
                 if (hit == null || p == null || hit.GetAttacker() != p) return;
-                var info = InfoOf(CurAttackRef((Humanoid)p));
+                var info = InfoOf(CurAttackRef(p));
                 // Utility links carry no position factor, so their damage is left untouched.
                 if (info == null || info.Utility) return;
                 // Divides the position factor back out. Example: a factor of 4 multiplies the hit

@@ -560,9 +560,8 @@ namespace ValheimArmory.Combat
                 if (mp != part)
                 {
                     int p;
-                    // Parts at enum value 6 or above count as finger pairs, lower ones as limb
-                    // pairs.
-                    if (byDof.TryGetValue((int)mp * 1000L + hs[i].dof, out p)) { partner[i] = p; if ((int)part >= 6) fe++; else rl++; }
+                    // Parts from LeftThumb on count as finger pairs, lower ones as limb pairs.
+                    if (byDof.TryGetValue((int)mp * 1000L + hs[i].dof, out p)) { partner[i] = p; if (part >= HumanPartDof.LeftThumb) fe++; else rl++; }
                     else miss.Add(hs[i].name);
                     continue;
                 }
@@ -722,8 +721,7 @@ namespace ValheimArmory.Combat
                 ZNetView nv = __instance.GetComponent<ZNetView>();
                 if (nv != null && nv.GetZDO() != null)
                 {
-                    Player pl = __instance;
-                    nv.Register<int>(Rpc, delegate(long sender, int flags) { OnRpc(pl, nv, sender, flags); });
+                    nv.Register<int>(Rpc, delegate(long sender, int flags) { OnRpc(__instance, nv, sender, flags); });
                 }
             }
             catch (Exception e) { CombatPlugin.Log.LogWarning("[mirror] player setup: " + e.Message); }
