@@ -515,8 +515,8 @@ namespace ValheimArmory
                     .Where((r) => r != null).Select((r) => r.Key).ToList();
             // Defaults are fitted into 8 slots with trailing nulls; for example, a 3-key default
             // gives [a,b,c] followed by five nulls, and keys past the eighth are dropped.
-            var links = new string[8];
-            for (int i = 0; i < d.Count && i < 8; i++) links[i] = d[i];
+            var links = new string[ComboCatalog.MaxLinks];
+            for (int i = 0; i < d.Count && i < ComboCatalog.MaxLinks; i++) links[i] = d[i];
             return links;
         }
 
@@ -786,12 +786,12 @@ namespace ValheimArmory
                 // Reports the skill that sets chain length, the primary and secondary link caps,
                 // any extra primary links from Saga, and the level of the next link when BaseCap
                 // reports one.
-                var len = AttackUnlocks.LengthSkill(_w);
+                var lengthSkill = AttackUnlocks.LengthSkill(_w);
                 int cap = AttackUnlocks.PrimaryCap(p, _w), capS = AttackUnlocks.SecondaryCap(p, _w);
                 AttackUnlocks.BaseCap(p, _w, out int basePick);
                 string saga = AttackUnlocks.SagaPrimary(p, _w) > 0 ? " (Saga +" + AttackUnlocks.SagaPrimary(p, _w) + ")" : "";
-                TabUi.Text(c, len + " " + AttackUnlocks.Raw(p, len) + " (trained)  -  primary chain " + cap
-                    + " links" + saga + (basePick > 0 ? ", the next at " + len + " " + basePick : "")
+                TabUi.Text(c, lengthSkill + " " + AttackUnlocks.Raw(p, lengthSkill) + " (trained)  -  primary chain " + cap
+                    + " links" + saga + (basePick > 0 ? ", the next at " + lengthSkill + " " + basePick : "")
                     + "; secondary " + capS + (AttackUnlocks.PovFrozen ? "  [skills frozen by Path of Valheiman: all moves open]" : ""),
                     10f, NativeStyle.Dim, TextAlignmentOptions.Left, true);
             }
@@ -834,9 +834,8 @@ namespace ValheimArmory
             if (_cmsg.Length > 0) TabUi.Text(c, _cmsg, 11f, NativeStyle.Gold, TextAlignmentOptions.Left, true);
             // The link multipliers for links 4-8 are listed from ComboRuntime.RampD with at most
             // one decimal place each.
-            var rd = ComboRuntime.RampD;
             TabUi.Text(c, "Damage and stamina follow the link's place in the chain, not the move: links 1-2 x1,"
-                + " link 3 x2, links 4-8 x" + string.Join(" / ", rd.Select((x) => x.ToString("0.#")).ToArray())
+                + " link 3 x2, links 4-8 x" + string.Join(" / ", ComboRuntime.RampD.Select((x) => x.ToString("0.#")).ToArray())
                 + " (on creatures; rocks and trees always take x1). Moves are learned by using a weapon and training"
                 + " its skill; chains grow to 4 / 5 / 6 links at skill 20 / 40 / 60. Heavy weapons in light movesets"
                 + " cost extra stamina; below skill " + ComboRuntime.StrainSkill.Value.ToString("0") + " links 4+ strain."
@@ -854,10 +853,10 @@ namespace ValheimArmory
             for (int sec = 0; sec < 2; sec++)
             {
                 var opts = ComboCatalog.Options(_w, sec == 1, p);
-                var links = new string[8];
-                for (int i = 0; i < 8; i++)
+                var links = new string[ComboCatalog.MaxLinks];
+                for (int i = 0; i < ComboCatalog.MaxLinks; i++)
                 {
-                    var key = _clip[sec * 8 + i];
+                    var key = _clip[sec * ComboCatalog.MaxLinks + i];
                     if (key == null) break;
                     if (!opts.Any((e) => e.Row.Key == key)) { cut++; break; }
                     links[i] = key;
@@ -881,11 +880,11 @@ namespace ValheimArmory
 
         private static void Column(GameObject c, Player p, bool sec)
         {
-            var n = Links(_w, sec);
+            var links = Links(_w, sec);
             var opts = ComboCatalog.Options(_w, sec, p);
             int stored = 0;
             // stored counts the leading non-null links, which is the chain's length.
-            foreach (var k in n) { if (k == null) break; stored++; }
+            foreach (var k in links) { if (k == null) break; stored++; }
             bool custom = ComboCatalog.Read(_w, sec) != null;
             bool util = sec && AttackUnlocks.Utility(_w);
 
@@ -912,10 +911,10 @@ namespace ValheimArmory
             if (util)
             {
                 // The utility alt is one vanilla-priced swing; it never touches the primary chain.
-                var twin = AttackUnlocks.UtilityRow(p, _w);
-                var ttc = twin == null ? default(LinkCalc) : ComboRuntime.Calc(_w, twin, 0, true, p);
-                TabUi.Text(c, "1. " + (twin != null ? RowName(_w, twin) + "  x" + ttc.Dmg.ToString("0.0#")
-                    + "  " + ttc.Stamina.ToString("0") + " st  (vanilla values; never breaks the primary chain)" : "None"),
+                var utilRow = AttackUnlocks.UtilityRow(p, _w);
+                var utilCalc = utilRow == null ? default(LinkCalc) : ComboRuntime.Calc(_w, utilRow, 0, true, p);
+                TabUi.Text(c, "1. " + (utilRow != null ? RowName(_w, utilRow) + "  x" + utilCalc.Dmg.ToString("0.0#")
+                    + "  " + utilCalc.Stamina.ToString("0") + " st  (vanilla values; never breaks the primary chain)" : "None"),
                     11f, NativeStyle.Dim, TextAlignmentOptions.Left, true);
                 return;
             }
@@ -927,20 +926,20 @@ namespace ValheimArmory
 
             // With attack unlocks off, both chains may use all 8 links.
             int cap = AttackUnlocks.Active
-                ? (sec ? AttackUnlocks.SecondaryCap(p, _w) : AttackUnlocks.PrimaryCap(p, _w)) : 8;
+                ? (sec ? AttackUnlocks.SecondaryCap(p, _w) : AttackUnlocks.PrimaryCap(p, _w)) : ComboCatalog.MaxLinks;
             float stam = 0f, dmg = 0f;
             int affordable = 0;
-            float stamRow = p.GetMaxStamina();
+            float maxStamina = p.GetMaxStamina();
             AtkRow prev = null;
             // One empty slot beyond the chain is shown so a link can be added, up to the cap. For
             // example, stored 3 with cap 5 shows 4 rows, and stored 5 with cap 5 shows 5.
-            int shown = Mathf.Min(Mathf.Min(8, cap), stored + 1);
+            int shown = Mathf.Min(Mathf.Min(ComboCatalog.MaxLinks, cap), stored + 1);
             bool rolled = false;
             float rollRun = 0f;
             for (int i = 0; i < shown; i++)
             {
                 int idx = i;
-                var r = ComboCatalog.Row(n[i]);
+                var r = ComboCatalog.Row(links[i]);
                 var o = r != null ? opts.FirstOrDefault((x) => ReferenceEquals(x.Row, r)) : null;
                 // rollRun sums the stamina of usable links so far. The first time it exceeds a
                 // full bar, a marker is printed before that row, showing the zero-based index,
@@ -949,12 +948,12 @@ namespace ValheimArmory
                 if (r != null && o != null && !o.Locked && !rolled)
                 {
                     rollRun += ComboRuntime.Calc(_w, r, i, sec, p).Stamina;
-                    if (rollRun > stamRow + 0.01f)
+                    if (rollRun > maxStamina + 0.01f)
                     {
                         // Your stamina bar runs out at this link when the chain is held to the end.
                         rolled = true;
                         TabUi.Text(c, "<color=#E2B04A>--- your stamina reaches link " + i + " (full bar "
-                            + stamRow.ToString("0") + "); the chain ends here when held ---</color>",
+                            + maxStamina.ToString("0") + "); the chain ends here when held ---</color>",
                             10f, NativeStyle.Dim, TextAlignmentOptions.Left, true);
                     }
                 }
@@ -989,7 +988,7 @@ namespace ValheimArmory
                 {
                     stam += calc.Stamina;
                     dmg += calc.Dmg;
-                    if (stam <= stamRow + 0.01f) affordable++;
+                    if (stam <= maxStamina + 0.01f) affordable++;
                 }
                 prev = r;
                 }
@@ -1038,7 +1037,7 @@ namespace ValheimArmory
                     var og = TabUi.Grid(c, 2, 172f, 22f);
                     Btn(og, "OptNone", "None", 172f, () => SetLink(sec, idx, null));
                     // Join grades in the picker are measured from the link just before this slot.
-                    var prev2 = idx > 0 ? ComboCatalog.Row(n[idx - 1]) : null;
+                    var rowBefore = idx > 0 ? ComboCatalog.Row(links[idx - 1]) : null;
                     string lastGroup = null;
                     var mode = AttackUnlocks.LockedDisplay.Value;
                     // A track used by nothing stays hidden until you already swing a weapon that could pick
@@ -1075,10 +1074,10 @@ namespace ValheimArmory
                             og = TabUi.Grid(c, 2, 172f, 22f);
                         }
                         var deg = "";
-                        if (prev2 != null)
+                        if (rowBefore != null)
                         {
-                            bool twinJoin2;
-                            deg = ComboCatalog.Grade(ComboCatalog.Distance(prev2, opt.Row, out twinJoin2));
+                            bool twinJoin;
+                            deg = ComboCatalog.Grade(ComboCatalog.Distance(rowBefore, opt.Row, out twinJoin));
                             // Joins graded "!" can be hidden entirely by a setting.
                             if (deg == "!" && ComboRuntime.HideWarningJoins.Value) continue;
                             deg = " [" + deg + "]";
@@ -1109,18 +1108,18 @@ namespace ValheimArmory
             // links drawn above.
             TabUi.Text(c, "Chain: " + Mathf.Min(stored, cap) + " link(s), x" + dmg.ToString("0.#")
                 + " damage in total for " + stam.ToString("0") + " stamina; a full stamina bar ("
-                + stamRow.ToString("0") + ") affords " + affordable + ".", 10f, NativeStyle.Dim, TextAlignmentOptions.Left, true);
+                + maxStamina.ToString("0") + ") affords " + affordable + ".", 10f, NativeStyle.Dim, TextAlignmentOptions.Left, true);
         }
 
         private static void NeedsRows(GameObject c, Player p, bool sec, int cap)
         {
-            var s = AttackUnlocks.LengthSkill(_w);
+            var lengthSkill = AttackUnlocks.LengthSkill(_w);
             // For the secondary chain, only one hint is given: which level opens link 2, shown
             // while the cap is below 2.
             if (sec)
             {
                 if (cap < 2)
-                    TabUi.Text(c, "<color=#8A8478>Link 2: needs " + s + " " + AttackUnlocks.SecondaryLinkSkill.Value + "</color>",
+                    TabUi.Text(c, "<color=#8A8478>Link 2: needs " + lengthSkill + " " + AttackUnlocks.SecondaryLinkSkill.Value + "</color>",
                         10f, NativeStyle.Dim, TextAlignmentOptions.Left, false);
                 return;
             }
@@ -1129,11 +1128,11 @@ namespace ValheimArmory
             // maximum need Saga. For example, list "0,0,0,20,40,60" with base 6 and cap 4 gives
             // 40, 60, then Saga twice.
             var levels = AttackUnlocks.LinkSkillLevels.Value.Split(',');
-            int baseCap = Mathf.Clamp(AttackUnlocks.BaseMaxLinks.Value, 1, 8);
-            for (int i = cap; i < 8; i++)
+            int baseCap = Mathf.Clamp(AttackUnlocks.BaseMaxLinks.Value, 1, ComboCatalog.MaxLinks);
+            for (int i = cap; i < ComboCatalog.MaxLinks; i++)
             {
                 string lv = i < levels.Length ? levels[i].Trim() : "-";
-                string need = lv == "-" || i >= baseCap ? "Saga" : s + " " + lv;
+                string need = lv == "-" || i >= baseCap ? "Saga" : lengthSkill + " " + lv;
                 TabUi.Text(c, "<color=#8A8478>Link " + (i + 1) + ": needs " + need + "</color>", 10f, NativeStyle.Dim, TextAlignmentOptions.Left, false);
             }
         }
