@@ -205,13 +205,13 @@ namespace ValheimArmory.Duals
             // so the tooltip can show it on that side.
             var enchR = PairCore.Enchant(rHalf.Cd);
             var enchL = PairCore.Enchant(lHalf.Cd);
-            if (enchR.Count > 0) { foreach (var kv in enchR) carrier.m_customData[kv.Key] = kv.Value; carrier.m_customData["telririx_pair_ench"] = "R"; }
-            else if (enchL.Count > 0) { foreach (var kv in enchL) carrier.m_customData[kv.Key] = kv.Value; carrier.m_customData["telririx_pair_ench"] = "L"; }
+            if (enchR.Count > 0) { foreach (var kv in enchR) carrier.m_customData[kv.Key] = kv.Value; carrier.m_customData[PairCore.KeyEnch] = "R"; }
+            else if (enchL.Count > 0) { foreach (var kv in enchL) carrier.m_customData[kv.Key] = kv.Value; carrier.m_customData[PairCore.KeyEnch] = "L"; }
             // Runs before Store, so the chain keys copied from the right half's record are already
             // on the carrier when the halves are written.
             RestorePairCombos(carrier, rHalf, lHalf);
             PairCore.Store(carrier, rHalf, lHalf);
-            if (style == PairStyle.Swings) carrier.m_customData["telririx_pair_style"] = nameof(PairStyle.Swings); // tools pair single-swing
+            if (style == PairStyle.Swings) carrier.m_customData[PairCore.KeyStyle] = nameof(PairStyle.Swings); // tools pair single-swing
             var pi = PairCore.Get(carrier);
             // Reading the carrier back checks that Store wrote halves PairCore can rebuild. If it
             // cannot, nothing in the bag has changed yet.
@@ -231,7 +231,7 @@ namespace ValheimArmory.Duals
             Pairs++;
             // The message is the carrier's generated name, with the preset name in brackets when
             // PresetOf matched one.
-            msg = carrier.m_customData["rpg_name"] + (pi.Preset != null ? " (" + pi.Preset + ")" : "");
+            msg = carrier.m_customData[PairCore.KeyName] + (pi.Preset != null ? " (" + pi.Preset + ")" : "");
             return true;
         }
 
@@ -269,14 +269,14 @@ namespace ValheimArmory.Duals
             bool wasEquipped = c.m_equipped;
             if (wasEquipped) p.UnequipItem(c, false);
             PairCore.Store(carrier, r, l);
-            carrier.m_customData["telririx_pair_style"] = style.ToString();
+            carrier.m_customData[PairCore.KeyStyle] = style.ToString();
             var pi = PairCore.Get(carrier);
             PairCore.SyncDurability(carrier, pi);
             Vector2i pos = c.m_gridPos;
             inv.RemoveItem(c);
             if (!inv.AddItem(carrier, pos)) inv.AddItem(carrier);
             if (wasEquipped) p.EquipItem(carrier, true);
-            msg = carrier.m_customData["rpg_name"];
+            msg = carrier.m_customData[PairCore.KeyName];
             return true;
         }
 
@@ -286,7 +286,7 @@ namespace ValheimArmory.Duals
             msg = null;
             var pi = PairCore.Get(c);
             if (pi == null) { msg = "Drop a pair on the slot."; return false; }
-            PairCore.G(c.m_customData, "telririx_pair_ench");
+            PairCore.G(c.m_customData, PairCore.KeyEnch);
             // Passes the left half as the new right and the right half as the new left, keeping
             // the current moveset.
             return Recarry(p, c, PairCore.StyleOf(c), pi.L, pi.R, out msg);
@@ -1108,7 +1108,7 @@ namespace ValheimArmory.Duals
             int prim = ComboCatalog.StoredCount(c, false), sec = ComboCatalog.StoredCount(c, true);
             sb.Append("\nCombo: ").Append(prim + sec > 0 ? "custom (" + prim + " + " + sec + " links)" : "default");
             var ench = PairCore.Enchant(c.m_customData);
-            string side = ench.Count > 0 ? (PairCore.G(c.m_customData, "telririx_pair_ench") ?? "R") : null;
+            string side = ench.Count > 0 ? (PairCore.G(c.m_customData, PairCore.KeyEnch) ?? "R") : null;
             AppendHalf(sb, "Right hand", pi.R, WithEnchant(pi.RI, side == "R" ? ench : null), worldLevel);
             AppendHalf(sb, "Left hand", pi.L, WithEnchant(pi.LI, side == "L" ? ench : null), worldLevel);
             return sb.ToString();

@@ -308,8 +308,7 @@ internal static class PairVisuals
     /// </summary>
     internal static float TiltFor(float len)
     {
-        var a = DualPairs.CrossAngle?.Value;
-        return Mathf.Clamp(a ?? 15f, 0f, 60f);
+        return Mathf.Clamp(DualPairs.CrossAngle?.Value ?? 15f, 0f, 60f);
     }
 
     // Crossed composite: each half upright and tilted to opposite sides, the left half
@@ -557,7 +556,7 @@ internal sealed class PairHeld : MonoBehaviour
             if (_l != null)
             {
                 // Left half: rotation from PairHandMirror.LeftFromRight, mirrored on X.
-                _l!.transform.localRotation = PairHandMirror.LeftFromRight(Vis);
+                _l.transform.localRotation = PairHandMirror.LeftFromRight(Vis);
                 _l.transform.localScale = new Vector3(-1f, 1f, 1f);
             }
             if (_r != null || _l != null) PairVisuals.HeldBuilt++;
@@ -588,14 +587,14 @@ internal sealed class PairHeld : MonoBehaviour
         }
     }
 
-    private void BuildBack(string rp, int rv, int rq, string lpf, int lv, int lq)
+    private void BuildBack(string rp, int rv, int rq, string lp, int lv, int lq)
     {
         if (Vis == null) return;
         var jr = BackJoint(Vis, rp, false);
-        var jl = BackJoint(Vis, lpf, true);
+        var jl = BackJoint(Vis, lp, true);
         if (jr == null || jl == null) return;
         _r = PairVisuals.ModelCopy(rp, rv, rq, jr, true);
-        _l = PairVisuals.ModelCopy(lpf, lv, lq, jl, true);
+        _l = PairVisuals.ModelCopy(lp, lv, lq, jl, true);
         // Only halves that resolve to the same joint, such as two two-handed halves, get the extra
         // offset.
         if (_l != null && jl == jr)
