@@ -70,7 +70,7 @@ namespace ValheimArmory
             });
 
             VgNet.Register(GUID, Name, Version, 1, true);
-            Log.LogInfo("LanvaLio v0.1.3 loaded.");
+            Log.LogInfo(Name + " v" + Version + " loaded.");
         }
 
         private void Update()
