@@ -1,12 +1,8 @@
 /*
- * Defines paired weapons as text rows, redraws a pair's hover card as a header over two columns,
- * and computes a rotation that mirrors the right hand's grip onto the left. Each table row holds
- * four pipe-separated fields, and only the Vargskuggi row names two different arm prefabs. Harmony
- * postfixes on UITooltip pass the shared tooltip object and its text to Apply. Apply first undoes
- * any earlier column layout from values stored on the text object, then splits the text and, if
- * the columns fit the screen or the EpicLoot width cap, builds two columns from clones of the
- * text. PairHandMirror reflects the hand joints across the plane between them in bind space and
- * caches one rotation per body mesh.
+ * Redraws a pair's hover card as a header over two columns. Harmony postfixes on UITooltip pass
+ * the shared tooltip object and its text to Apply. Apply first undoes any earlier column layout
+ * from values stored on the text object, then splits the text and, if the columns fit the screen
+ * or the EpicLoot width cap, builds two columns from clones of the text.
  */
 using HarmonyLib;
 using System;
@@ -17,54 +13,6 @@ using UnityEngine.UI;
 
 namespace ValheimArmory.Duals
 {
-    // Paired weapons: two ValheimArmory weapons become one item, wielded in both hands.
-    internal static class PairPresetTable
-    {
-        // name|right arm prefab|left arm prefab|Combat.IdentityPrefab of the pair mesh
-        internal static readonly string[] Rows =
-        {
-            "Skybladpar|VA_Skyblad|VA_Skyblad|Azure_Cloud_Jian.002",
-            "Nottbladpar|VA_Nottblad|VA_Nottblad|Azure_Nightblade.002",
-            "Myrsverdpar|VA_Myrsverd|VA_Myrsverd|Blightbound_Myrsverd.001",
-            "Blodrekapar|VA_U_Blodreka|VA_U_Blodreka|Bloodthorn_Reaver_UNIQUE.001",
-            "Krokbladpar|VA_Krokblad|VA_Krokblad|Celestial_Sapphire_Blade.002",
-            "Raudbitpar|VA_Raudbit|VA_Raudbit|Crimson_1H_Sword.002",
-            "Blodhjartapar|VA_Blodhjarta|VA_Blodhjarta|Crimson_Heartblade.002",
-            "Eidbladpar|VA_Eidblad|VA_Eidblad|Crimson_Oathblade.002",
-            "Tyrfingpar|VA_U_Tyrfing|VA_U_Tyrfing|Dark_Fantasy_Sword_UNIQUE.001",
-            "Brenneggpar|VA_Brennegg|VA_Brennegg|Dark_Red_Sword.002",
-            "Eimsverdpar|VA_Eimsverd|VA_Eimsverd|Emberheart_Armory_Ember_Sword.002",
-            "Hrimeggpar|VA_Hrimegg|VA_Hrimegg|Emberheart_Armory_Frost_Sword.002",
-            "Smidsverdpar|VA_Smidsverd|VA_Smidsverd|Forged_FG4_Sword.001",
-            "Gylltbladpar|VA_Gylltblad|VA_Gylltblad|Gilded_Longsword.002",
-            "Raudgullpar|VA_Raudgull|VA_Raudgull|Gilded_Ruby_Sword.002",
-            "Gulleidpar|VA_Gulleid|VA_Gulleid|Golden_Oathblade.002",
-            "Hjartstingpar|VA_Hjartsting|VA_Hjartsting|Heartpiercer.002",
-            "Kappisverdpar|VA_Kappisverd|VA_Kappisverd|Heroic_Fantasy_Sword.002",
-            "Eldkonungpar|VA_Eldkonung|VA_Eldkonung|Molten_Sovereign_Blade.002",
-            "Glodokspar|VA_Glodoks|VA_Glodoks|MoltenWarlord_M3_Axe.001",
-            "Skofnungpar|VA_U_Skofnung|VA_U_Skofnung|Mooncrest_Sword_UNIQUE.001",
-            "Svarteggpar|VA_Svartegg|VA_Svartegg|Obsidian_Nightblade.002",
-            "Rosabladpar|VA_Rosablad|VA_Rosablad|Roselight_Diamondblade.002",
-            "Grimsaxpar|VA_Grimsax|VA_Grimsax|SavageArsenalA_SV1_Sword.002",
-            "Grimokspar|VA_Grimoks|VA_Grimoks|SavageArsenalB_SV4_Axe.002",
-            "Villokspar|VA_Villoks|VA_Villoks|SavageCollection_SC5_Axe.001",
-            "Krokokspar|VA_Krokoks|VA_Krokoks|SavageSet_SS26_HookAxe.002",
-            "Hoggsaxpar|VA_Hoggsax|VA_Hoggsax|SavageSet_SS2_ShortSword.002",
-            "Vargokspar|VA_Vargoks|VA_Vargoks|ShadowfangAxes_SX2_Axe.002",
-            "Hruntingpar|VA_U_Hrunting|VA_U_Hrunting|Skullcrest_Blade_UNIQUE.001",
-            "Dunsverdpar|VA_Dunsverd|VA_Dunsverd|Stormbound_ST1_Sword.002",
-            "Hljodvordpar|VA_Hljodvord|VA_Hljodvord|The_Silent_Sentinel.002",
-            "Lyngbladpar|VA_Lyngblad|VA_Lyngblad|Verdant_Blade.002",
-            "Vofubladpar|VA_Vofublad|VA_Vofublad|Violet_Wraithblade.001",
-            "Ginnbladpar|VA_Ginnblad|VA_Ginnblad|Voidbane.002",
-            "Grampar|VA_U_Gram|VA_U_Gram|Voidspire_Blade_UNIQUE.001",
-            "Vargskuggi|VA_Vargsigd|VA_Skuggkniv|ShadowfangArsenal_SR11_Sickle_Dual.001",
-            "Jarnhakkapar|VA_WarPickIron|VA_WarPickIron|SavageArsenalB_SV7_Scythe.002",
-            "Bronshakkapar|VA_WarPickBronze|VA_WarPickBronze|SavageSet_SS28_ChainSickle.002",
-        };
-    }
-
     // The hover card of a pair: the header across the top and both hands' lines in two
     // side-by-side columns beneath it.
     [HarmonyPatch]
@@ -384,95 +332,6 @@ namespace ValheimArmory.Duals
             right = text.Substring(i + 2, j - i - 2);
             left = text.Substring(j + 2);
             return true;
-        }
-    }
-
-    internal static class PairHandMirror
-    {
-        internal static int Computed, Failed;
-        internal static string Last = "";
-
-        /// <summary>
-        /// Keyed by the body mesh's instance ID, or 0 when it has none; failed computations are
-        /// stored too, so they are not retried.
-        /// </summary>
-        private static readonly Dictionary<int, Quaternion> Cache = new Dictionary<int, Quaternion>();
-
-        // The rotation taking the RIGHT hand joint's local axes onto the LEFT hand joint's.
-        // Both joints are taken out of bind space and reflected across the plane normal to the
-        // line between the hands; the result is cached per body mesh.
-        internal static Quaternion LeftFromRight(VisEquipment ve)
-        {
-            // Any missing part gives identity, which leaves the off-hand rotation unchanged.
-            if (ve == null || ve.m_bodyModel == null || ve.m_rightHand == null || ve.m_leftHand == null)
-                return Quaternion.identity;
-            var skin = ve.m_bodyModel;
-            int key = skin.sharedMesh != null ? skin.sharedMesh.GetInstanceID() : 0;
-            Quaternion cached;
-            if (Cache.TryGetValue(key, out cached)) return cached;
-            cached = Quaternion.identity;
-            try
-            {
-                var bones = skin.bones;
-                var binds = skin.sharedMesh.bindposes;
-                // Ix climbs from each hand joint to the first ancestor that is a skin bone, so the
-                // bind pose used may be that of a parent bone.
-                int right = Ix(bones, ve.m_rightHand), left = Ix(bones, ve.m_leftHand);
-                if (right < 0 || left < 0 || binds == null || right >= binds.Length || left >= binds.Length)
-                    throw new Exception("hand bones not in the body skin");
-                // Each result is that joint's rotation in bind space: the bone's bind rotation
-                // times the joint's rotation relative to that bone now.
-                Quaternion br = Bind(binds[right], bones[right], ve.m_rightHand);
-                Quaternion bl = Bind(binds[left], bones[left], ve.m_leftHand);
-                // The translation columns of the inverse bind poses are the bones' bind-space
-                // positions; the line from right to left is the mirror normal.
-                Vector3 pr = binds[right].inverse.GetColumn(3), pl = binds[left].inverse.GetColumn(3);
-                Vector3 axis = (pl - pr).normalized;
-                // mi is the reflection I − 2aaᵀ across the plane normal to the hand line. For a =
-                // (1,0,0) it is diag(−1,1,1).
-                var mi = Matrix4x4.identity;
-                for (int i = 0; i < 3; i++)
-                    for (int j = 0; j < 3; j++)
-                        mi[i, j] = (i == j ? 1f : 0f) - 2f * axis[i] * axis[j];
-                // Maps right-joint axes into bind space, reflects them, then expresses them in
-                // left-joint axes. The X flip undoes the reflection's handedness, so LookRotation
-                // gets a proper rotation. With br = bl = identity and a = (1,0,0), the product is
-                // identity.
-                var proposed = Matrix4x4.Rotate(Quaternion.Inverse(bl)) * mi * Matrix4x4.Rotate(br)
-                               * Matrix4x4.Scale(new Vector3(-1f, 1f, 1f));
-                // Forward and up columns define the quaternion, so any scale in the matrix has no
-                // effect.
-                cached = Quaternion.LookRotation(proposed.GetColumn(2), proposed.GetColumn(1));
-                Computed++;
-                Last = $"left-from-right {cached.eulerAngles} (hand line {axis})";
-                CombatPlugin.Log.LogInfo($"[handmirror] {Last}");
-            }
-            catch (Exception e)
-            {
-                Failed++;
-                CombatPlugin.Log.LogWarning("[handmirror] rig not readable, off hand kept as is: " + e.Message);
-            }
-            Cache[key] = cached;
-            return cached;
-        }
-        /// <summary>
-        /// Returns the skin index of the joint or its nearest listed ancestor, or −1 when none of
-        /// them is in the array.
-        /// </summary>
-        private static int Ix(Transform[] bones, Transform j)
-        {
-            for (Transform t = j; t != null; t = t.parent) { int i = Array.IndexOf(bones, t); if (i >= 0) return i; }
-            return -1;
-        }
-        /// <summary>
-        /// LookRotation on the inverse bind pose's forward and up columns extracts the bone's
-        /// rotation at bind time, ignoring its position and scale.
-        /// </summary>
-        private static Quaternion Bind(Matrix4x4 bindpose, Transform bone, Transform joint)
-        {
-            var rs = bindpose.inverse; // inverse bind pose: bind space back to world
-            var inv = Quaternion.LookRotation(rs.GetColumn(2), rs.GetColumn(1));
-            return inv * (Quaternion.Inverse(bone.rotation) * joint.rotation);
         }
     }
 }
