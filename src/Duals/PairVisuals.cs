@@ -311,14 +311,16 @@ internal static class PairVisuals
         return Mathf.Clamp(DualPairs.CrossAngle?.Value ?? 15f, 0f, 60f);
     }
 
+    // The fixed name lets Drop_Post and Stand_Post detect that a composite already exists.
+    internal const string CompositeName = "vga_pair_x";
+
     // Crossed composite: each half upright and tilted to opposite sides, the left half
     // pushed back in depth so they don't intersect. Cosmetic only.
     // Returns the root GameObject, or null if either half could not be copied.
     internal static GameObject? Composite(string rPrefab, int rVar, int rQ, string lPrefab, int lVar, int lQ,
                                           Transform parent)
     {
-        // The fixed name lets Drop_Post and Stand_Post detect that a composite already exists.
-        var root = new GameObject("vga_pair_x").transform;
+        var root = new GameObject(CompositeName).transform;
         root.SetParent(parent, false);
 
         var rSrc = ModelCopy(rPrefab, rVar, rQ, root);
@@ -368,7 +370,7 @@ internal static class PairVisuals
             if (pi == null) return;
             // An existing composite child means this drop was already handled, so no second copy
             // is added.
-            if (__instance.transform.Find("vga_pair_x") != null) return;
+            if (__instance.transform.Find(CompositeName) != null) return;
             // Renderers are captured before Composite adds its own, so only the drop's original
             // renderers are hidden.
             var srcRends = new List<Renderer>(__instance.GetComponentsInChildren<Renderer>(true));
@@ -421,7 +423,7 @@ internal static class PairVisuals
             var nv = _standView(__instance);
             if (visual == null || nv == null || !nv.IsValid()) return;
             // A refresh with the same item keeps the visual, and the composite already under it.
-            if (visual.transform.Find("vga_pair_x") != null) return;
+            if (visual.transform.Find(CompositeName) != null) return;
 
             // PairInfo from the stand's ZDO, loaded into a clone of the prefab's item data.
             var ic = src.GetComponent<ItemDrop>().m_itemData.Clone();
